@@ -1,0 +1,71 @@
+// Stand-in for BepInEx's plug-in model: the plug-in attributes, PluginInfo, BaseUnityPlugin and the game's paths.
+using System;
+using System.IO;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using UnityEngine;
+
+namespace BepInEx
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public class BepInPlugin : Attribute
+    {
+        public BepInPlugin(string GUID, string Name, string Version)
+        {
+            this.GUID = GUID;
+            this.Name = Name;
+            this.Version = new Version(Version);
+        }
+
+        public string GUID { get; }
+        public string Name { get; }
+        public Version Version { get; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public class BepInDependency : Attribute
+    {
+        [Flags]
+        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
+        {
+            this.DependencyGUID = DependencyGUID;
+            this.Flags = Flags;
+        }
+
+        public string DependencyGUID { get; }
+        public DependencyFlags Flags { get; }
+    }
+
+    public class PluginInfo
+    {
+        public BepInPlugin Metadata { get; internal set; }
+        public string Location { get; internal set; }
+        public BaseUnityPlugin Instance { get; internal set; }
+    }
+
+    public abstract class BaseUnityPlugin : MonoBehaviour
+    {
+        protected BaseUnityPlugin()
+        {
+            var metadata = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
+            Info = Chainloader.PluginInfos[metadata.GUID];
+            Logger = new ManualLogSource(metadata.Name);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
+        }
+
+        public PluginInfo Info { get; }
+        protected ManualLogSource Logger { get; }
+        public ConfigFile Config { get; }
+    }
+
+    public static class Paths
+    {
+        public static string GameRootPath { get; internal set; }
+        public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
+        public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
+        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
+    }
+}

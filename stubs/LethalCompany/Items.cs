@@ -1,0 +1,89 @@
+// Stand-in for the game's items: Item, GrabbableObject and the item kinds the mod looks for, and scan nodes.
+using System.Collections;
+using System.Runtime.CompilerServices;
+using GameNetcodeStuff;
+using Unity.Netcode;
+using UnityEngine;
+
+public class Item : ScriptableObject
+{
+    public string itemName;
+    public bool isScrap;
+    public bool twoHanded;
+    public int minValue;
+    public int maxValue;
+    public float weight = 1f;
+    public bool requiresBattery;
+    public float batteryUsage;
+    public GameObject spawnPrefab;
+    public Sprite itemIcon;
+    public Vector3 restingRotation;
+    public float verticalOffset;
+}
+
+public class GrabbableObject : NetworkBehaviour
+{
+    public Item itemProperties;
+    public int scrapValue;
+    public Transform radarIcon;
+    public bool isHeld;
+    public PlayerControllerB playerHeldBy;
+}
+
+public class PhysicsProp : GrabbableObject { }
+
+public class KnifeItem : GrabbableObject { }
+
+public class Shovel : GrabbableObject
+{
+    public bool reelingUp;
+    public int shovelHitForce = 1;
+
+    IEnumerator reelUpShovel()
+    {
+        reelingUp = true;
+        yield return new WaitForSeconds(0.35f);
+        yield return new WaitForSeconds(0.13f);
+        reelingUp = false;
+    }
+}
+
+public class ShotgunItem : GrabbableObject
+{
+    public int shellsLoaded = 2;
+    public bool isReloading;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ShootGunAndSync(bool heldByPlayer)
+    {
+        if (shellsLoaded > 0) shellsLoaded--;
+    }
+
+    IEnumerator reloadGunAnimation()
+    {
+        isReloading = true;
+        yield return new WaitForSeconds(0.3f);
+        yield return new WaitForSeconds(0.95f);
+        shellsLoaded++;
+        isReloading = false;
+    }
+}
+
+public class StunGrenadeItem : GrabbableObject
+{
+    public GameObject stunGrenadeExplosion;
+    public AudioClip explodeSFX;
+}
+
+public class PatcherTool : GrabbableObject
+{
+    public AudioClip[] beginShockClips;
+}
+
+public class ScanNodeProperties : MonoBehaviour
+{
+    public string headerText;
+    public string subText;
+    public int nodeType;
+    public int scrapValue;
+}

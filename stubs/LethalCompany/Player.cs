@@ -1,0 +1,85 @@
+// Stand-in for the game's player (GameNetcodeStuff.PlayerControllerB): the fields and methods the mod reads, calls or patches.
+using System.Runtime.CompilerServices;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+namespace GameNetcodeStuff
+{
+    public class PlayerControllerB : NetworkBehaviour
+    {
+        public int health = 100;
+        public bool isPlayerDead;
+        public bool criticallyInjured;
+        public ulong playerClientId;
+        public ulong actualClientId;
+        public ulong playerSteamId;
+        public string playerUsername = "Player";
+        public Camera gameplayCamera;
+        public Animator playerBodyAnimator;
+        public QuickMenuManager quickMenuManager;
+        public GrabbableObject[] ItemSlots = new GrabbableObject[4];
+        public int currentItemSlot;
+        public GrabbableObject currentlyHeldObjectServer;
+        public bool twoHanded;
+        public bool isGrabbingObjectAnimation;
+        public bool throwingObject;
+        public bool inSpecialInteractAnimation;
+        public float movementSpeed = 4.6f;
+        public float slopeIntensity;
+        public float climbSpeed = 4f;
+        public float sprintMeter = 1f;
+        public float carryWeight = 1f;
+        public bool isTypingChat;
+        public bool inTerminalMenu;
+        public bool isInsideFactory;
+
+        public bool AllowPlayerDeath() => true;
+
+        public void MakeCriticallyInjured(bool enable) => criticallyInjured = enable;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, bool fallDamage = false, Vector3 force = default)
+        {
+            if (isPlayerDead) return;
+            health = Mathf.Max(0, health - damageNumber);
+            if (health == 0) KillPlayer(force, true, causeOfDeath, deathAnimation);
+            else if (health < 20) MakeCriticallyInjured(true);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, Vector3 positionOffset = default)
+        {
+            if (isPlayerDead || !AllowPlayerDeath()) return;
+            isPlayerDead = true;
+            health = 0;
+        }
+
+        public void SwitchToItemSlot(int slot, GrabbableObject fillSlotWithItem = null)
+        {
+            currentItemSlot = slot;
+            currentlyHeldObjectServer = ItemSlots[slot];
+        }
+
+        public void DestroyItemInSlotAndSync(int itemSlot)
+        {
+            var item = ItemSlots[itemSlot];
+            ItemSlots[itemSlot] = null;
+            if (item == currentlyHeldObjectServer) currentlyHeldObjectServer = null;
+            if (item != null) Destroy(item.gameObject);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        void ScrollMouse_performed(InputAction.CallbackContext context) { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        void Update() { }
+    }
+
+    public class QuickMenuManager : MonoBehaviour
+    {
+        public bool isMenuOpen;
+    }
+}
+
+public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast, Strangulation, Suffocation, Mauling, Gunshots, Crushing, Drowning, Abandoned, Electrocution, Kicking }
