@@ -329,7 +329,7 @@ namespace CyleTia
             if (me != null && !me.isPlayerDead)
             {
                 Drinking = true;
-                BottleDrink.Begin(me, self: true, perk: perk);
+                BottleDrink.Begin(me, local: true, perk: perk);
             }
         }
 
@@ -500,7 +500,7 @@ namespace CyleTia
             var p = ship.allPlayerScripts[value];
             // The local player is skipped because it starts its own first-person drink in
             // HandleResult. The index check above guards against a stale or out-of-range index.
-            if (p != null && p != Local && !p.isPlayerDead) BottleDrink.Begin(p, self: false, perk: perk);
+            if (p != null && p != Local && !p.isPlayerDead) BottleDrink.Begin(p, local: false, perk: perk);
         }
 
         // ---------- Ciclo ----------

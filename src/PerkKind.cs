@@ -1,0 +1,20 @@
+namespace CyleTia
+{
+    /// <summary>
+    /// What each perk does; InfoText, the drink tips and the terminal aliases switch on it.
+    /// </summary>
+    internal enum PerkKind
+    {
+        Juggernog,
+        QuickRevive,
+        SpeedCola,
+        StaminUp,
+        ElementalPop,
+        MuleKick,
+        PhDFlopper,
+        WispTea,
+        // The soda machine whose height is set in metres, the one the others are measured against:
+        // Juggernog's.
+        Soda = Juggernog,
+    }
+}
