@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using BepInEx.Logging;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CyleTia.Tests
+{
+    /// <summary>
+    /// The one booted game all tests share: the mod keeps static state and loads once per process. Before the boot it
+    /// writes a config file with older defaults and one value a player chose, as an older version left it.
+    /// </summary>
+    public sealed class GameFixture : ILogListener
+    {
+        public const string OlderConfig = @"
+[Juggernog]
+MachinePrice = 650
+[StaminUp]
+SpeedBonusPercent = 33
+StaminaRegenPercent = 15
+[ElementalPop]
+ZapSeconds = 2
+HeightRelativeToJuggernog = 0.8
+EffectCooldown = 8
+[PhDFlopper]
+JingleInterval = 600
+[WispTea]
+EffectCooldown = 240
+FlameLightIntensity = 5000
+FlameLightRange = 16
+LightConeAngle = 55
+[MuleKick]
+LogoGlow = 0.6
+LogoLightIntensity = 20
+BaseLightIntensity = 150
+";
+
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "cyletia-tests-" + Guid.NewGuid().ToString("N"));
+        public readonly List<string> Log = new List<string>();
+
+        public GameFixture()
+        {
+            Directory.CreateDirectory(Path.Combine(Root, "BepInEx", "config"));
+            File.WriteAllText(ConfigPath, OlderConfig);
+            Logger.Listeners.Add(this);
+            GameWorld.Boot(Root, new[] { typeof(Plugin).Assembly, typeof(LethalLib.Plugin).Assembly });
+            GameWorld.Run(1f);
+        }
+
+        public string ConfigPath => Path.Combine(Root, "BepInEx", "config", "trepidrock.cyletia.cfg");
+
+        public void LogEvent(object sender, LogEventArgs e) { lock (Log) Log.Add(e.Data?.ToString()); }
+
+        /// <summary>The value stored in the config file under a section and key, or null.</summary>
+        public string Setting(string section, string key)
+        {
+            string inSection = null;
+            foreach (var line in File.ReadAllLines(ConfigPath))
+            {
+                var m = Regex.Match(line, @"^\[(.+)\]$");
+                if (m.Success) inSection = m.Groups[1].Value;
+                else if (inSection == section && line.StartsWith(key + " = ")) return line.Substring(key.Length + 3);
+            }
+            return null;
+        }
+
+        public Terminal Terminal => UnityEngine.Object.FindObjectOfType<Terminal>();
+    }
+
+    [CollectionDefinition("Game")]
+    public class GameCollection : ICollectionFixture<GameFixture> { }
+}
