@@ -65,8 +65,6 @@ namespace BepInEx.Configuration
             if (saveOnInit) Save();
         }
 
-        public string ConfigFilePath => path;
-
         void Reload()
         {
             string section = "";

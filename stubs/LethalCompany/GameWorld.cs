@@ -13,11 +13,10 @@ using UnityEngine.UI;
 
 public static class GameWorld
 {
-    /// <summary>Inactive holder of the network prefabs: they stay outside the scene and get no messages.</summary>
-    public static GameObject Prefabs { get; private set; }
-    public static PlayerControllerB[] Players { get; private set; }
-    public static AllItemsList ItemsList { get; private set; }
-
+    // Inactive holder of the network prefabs: they stay outside the scene and get no messages.
+    static GameObject Prefabs;
+    static PlayerControllerB[] Players;
+    static AllItemsList ItemsList;
     static GameObject radarIcon;
 
     public static void Boot(string gameRoot, IEnumerable<Assembly> plugins = null)

@@ -58,7 +58,6 @@ public class PlaceableShipObject : MonoBehaviour
     public bool AllowPlacementOnWalls;
     public float yOffset;
     public AudioClip placeObjectSFX;
-    public int unlockableID;
 }
 
 public class ShipBuildModeManager : NetworkBehaviour

@@ -11,16 +11,14 @@ namespace UnityEngine
     public sealed class AudioClip : Object
     {
         public float length { get; private set; }
-        public int frequency { get; private set; }
-        public int channels { get; private set; }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, channels = channels, frequency = frequency, length = (float)lengthSamples / frequency };
+            new AudioClip { name = name, length = (float)lengthSamples / frequency };
 
         internal static AudioClip Read(string path)
         {
             using (var vorbis = new VorbisReader(path))
-                return new AudioClip { name = Path.GetFileNameWithoutExtension(path), channels = vorbis.Channels, frequency = vorbis.SampleRate, length = (float)vorbis.TotalTime.TotalSeconds };
+                return new AudioClip { name = Path.GetFileNameWithoutExtension(path), length = (float)vorbis.TotalTime.TotalSeconds };
         }
     }
 

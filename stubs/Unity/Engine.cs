@@ -42,7 +42,6 @@ namespace UnityEngine
             coroutines.RemoveAll(c => c.done);
             foreach (var b in list)
                 if (Live(b) && b.started) Send(b, "LateUpdate");
-            InputSystem.Keyboard.current.EndFrame();
             foreach (var d in pendingDestroy.ToArray())
                 if (d.at <= Time.time) { pendingDestroy.Remove(d); DestroyNow(d.obj); }
         }
@@ -167,8 +166,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
         public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
         public static void LogException(Exception e) => Console.Error.WriteLine("Exception: " + e);
     }

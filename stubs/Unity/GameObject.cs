@@ -78,7 +78,5 @@ namespace UnityEngine
             foreach (var child in go.transform.children)
                 Collect(child.gameObject, includeInactive, found);
         }
-
-        public bool CompareTag(string t) => tag == t;
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's events, UI images, the Input System keyboard and the AI namespace. Keyboard.Press is a stand-in-only call for the host driver.
+// Stand-in for Unity's events, UI images, the Input System keyboard and the AI namespace.
 using System;
 using System.Collections.Generic;
 
@@ -53,9 +53,7 @@ namespace UnityEngine.InputSystem
 
     public sealed class KeyControl
     {
-        internal bool pressed;
-
-        public bool wasPressedThisFrame => pressed;
+        public bool wasPressedThisFrame { get; internal set; }
     }
 
     public sealed class Keyboard
@@ -73,10 +71,6 @@ namespace UnityEngine.InputSystem
             }
         }
 
-        /// <summary>Stand-in only: the key reads as pressed during the next frame.</summary>
-        public void Press(Key key) => this[key].pressed = true;
-
-        internal void EndFrame() { foreach (var k in keys.Values) k.pressed = false; }
     }
 
     public class InputAction

@@ -1,5 +1,5 @@
 // Stand-in for Unity Netcode for GameObjects: one process is one peer. Buffers really serialise; named messages go to an outbox
-// that the host driver reads, and CustomMessagingManager.Deliver (stand-in only) hands a message from another client to its handler.
+// that the host driver reads.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -113,11 +113,6 @@ namespace Unity.Netcode
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced) =>
             Outbox.Add((messageName, clientId, messageStream.ToArray()));
 
-        /// <summary>Stand-in only: a message from another client reaches the handler registered under its name.</summary>
-        public void Deliver(string name, ulong sender, byte[] data)
-        {
-            if (handlers.TryGetValue(name, out var handler)) handler(sender, new FastBufferReader(data));
-        }
     }
 
     public struct FastBufferWriter : IDisposable

@@ -98,10 +98,7 @@ namespace UnityEngine
         public void SetColor(string property, Color value) => properties[property] = value;
         public void SetFloat(string property, float value) => properties[property] = value;
         public void SetTexture(string property, Texture value) => properties[property] = value;
-        public Color GetColor(string property) => properties.TryGetValue(property, out var v) ? (Color)v : default;
-        public Texture GetTexture(string property) => properties.TryGetValue(property, out var v) ? (Texture)v : null;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
@@ -147,10 +144,9 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect, name = texture != null ? texture.name : "" };
+            new Sprite { texture = texture, name = texture != null ? texture.name : "" };
     }
 
     public class Camera : Behaviour { }
@@ -186,22 +182,13 @@ namespace UnityEngine.Rendering.HighDefinition
 
     public class HDAdditionalLightData : MonoBehaviour
     {
-        public HDLightTypeAndShape type;
-        public float intensity;
-        public bool shadowsEnabled;
-
         Light Light => GetComponent<Light>();
 
         public void SetColor(Color color) => Light.color = color;
-        public void SetIntensity(float value) { intensity = value; Light.intensity = value; }
+        public void SetIntensity(float value) => Light.intensity = value;
         public void SetRange(float value) => Light.range = value;
         public void SetSpotAngle(float angle) => Light.spotAngle = angle;
-
-        public void EnableShadows(bool enabled)
-        {
-            shadowsEnabled = enabled;
-            Light.shadows = enabled ? LightShadows.Soft : LightShadows.None;
-        }
+        public void EnableShadows(bool enabled) => Light.shadows = enabled ? LightShadows.Soft : LightShadows.None;
     }
 
     public static class GameObjectExtensions
@@ -210,9 +197,7 @@ namespace UnityEngine.Rendering.HighDefinition
         {
             var light = go.AddComponent<Light>();
             light.type = type == HDLightTypeAndShape.Point ? LightType.Point : type == HDLightTypeAndShape.Directional ? LightType.Directional : LightType.Spot;
-            var hd = go.AddComponent<HDAdditionalLightData>();
-            hd.type = type;
-            return hd;
+            return go.AddComponent<HDAdditionalLightData>();
         }
     }
 
