@@ -18,6 +18,8 @@ public static class GameWorld
     static PlayerControllerB[] Players;
     static AllItemsList ItemsList;
     static GameObject radarIcon;
+    // The objects of the running session, which a new session replaces.
+    static readonly List<GameObject> Session = new List<GameObject>();
 
     public static void Boot(string gameRoot, IEnumerable<Assembly> plugins = null)
     {
@@ -34,22 +36,28 @@ public static class GameWorld
         radarIcon = Child(Prefabs.transform, "ItemRadarIcon");
         Players = new PlayerControllerB[4];
         for (int i = 0; i < Players.Length; i++) Players[i] = BuildPlayer(i);
+        for (int i = 1; i < Players.Length; i++) network.ConnectedClientsIds.Add((ulong)i);
         var gnm = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
         gnm.localPlayerController = Players[0];
         Engine.RunFrame(0.02f);
         StartSession();
     }
 
-    /// <summary>A new session: the ship, the terminal, the HUD and the round, then StartOfRound starts.</summary>
+    /// <summary>A new session: the ship, the terminal, the HUD and the round, then StartOfRound starts. The previous
+    /// session's objects go first, and for one frame there is no ship.</summary>
     public static void StartSession()
     {
+        foreach (var go in Session) UnityEngine.Object.DestroyImmediate(go);
+        if (Session.Count > 0) Engine.RunFrame(0.02f);
+        Session.Clear();
         var ship = new GameObject("Ship");
+        Session.Add(ship);
         var shipAudio = ship.AddComponent<AudioSource>();
         shipAudio.outputAudioMixerGroup = new UnityEngine.Audio.AudioMixerGroup { name = "SFX" };
         Scene<StartOfRound>("StartOfRound", s =>
         {
             s.allPlayerScripts = Players;
-            s.ClientPlayerList[0] = 0;
+            for (int i = 0; i < Players.Length; i++) s.ClientPlayerList[(ulong)i] = i;
             s.allItemsList = ItemsList;
             s.unlockablesList = ScriptableObject.CreateInstance<UnlockablesList>();
             s.itemRadarIconPrefab = radarIcon;
@@ -65,7 +73,7 @@ public static class GameWorld
             t.terminalNodes.allKeywords = new[] { Keyword("buy", true), Keyword("info", true), Keyword("confirm", false), Keyword("deny", false), Keyword("store", false, store) };
         });
         Scene<HUDManager>("HUDManager", BuildHud);
-        Scene<RoundManager>("RoundManager", r => r.mapPropsContainer = new GameObject("Environment"));
+        Scene<RoundManager>("RoundManager", r => Session.Add(r.mapPropsContainer = new GameObject("Environment")));
         Scene<ShipBuildModeManager>("ShipBuildModeManager", b => b.placementMaskAndBlockers = LayerMask.GetMask("Room", "Colliders", "PlaceableShipObjects"));
         Engine.RunFrame(0.02f);
     }
@@ -80,6 +88,7 @@ public static class GameWorld
     static T Scene<T>(string name, Action<T> setup) where T : Component
     {
         var go = new GameObject(name);
+        Session.Add(go);
         go.SetActive(false);
         var c = go.AddComponent<T>();
         setup(c);
@@ -212,7 +221,7 @@ public static class GameWorld
 
     static void BuildHud(HUDManager hud)
     {
-        hud.HUDContainer = new GameObject("HUDContainer", typeof(RectTransform));
+        Session.Add(hud.HUDContainer = new GameObject("HUDContainer", typeof(RectTransform)));
         hud.itemSlotIconFrames = new Image[4];
         hud.itemSlotIcons = new Image[4];
         for (int i = 0; i < 4; i++)

@@ -77,6 +77,13 @@ public class StartOfRound : NetworkBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ResetShip() { }
+
+    /// <summary>An unlockable bought or loaded with the save: its prefab spawned on the ship.</summary>
+    internal void SpawnUnlockable(int unlockableIndex)
+    {
+        var go = Instantiate(unlockablesList.unlockables[unlockableIndex].prefabObject, elevatorTransform.position, elevatorTransform.rotation);
+        go.GetComponent<NetworkObject>().Spawn();
+    }
 }
 
 public class HUDManager : NetworkBehaviour

@@ -1,5 +1,6 @@
 // Stand-in for the game's terminal: keywords, nouns and nodes, the group credits, and a typed line turned into the node it shows.
-// Terminal.TypeLine is a stand-in-only call for the host driver: a player typing into the terminal.
+// Terminal.TypeLine is a stand-in-only call for the host driver: a player typing into the terminal. A confirmed buy
+// node of an unlockable takes its price from the group credits and spawns the unlockable on the ship.
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -47,6 +48,7 @@ public class Terminal : NetworkBehaviour
     public int groupCredits;
     public int numberOfItemsInDropship;
     public TerminalNodesList terminalNodes;
+    TerminalNode currentNode;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Awake() { }
@@ -65,11 +67,21 @@ public class Terminal : NetworkBehaviour
         var words = line.Trim().ToLowerInvariant().Split(' ', StringSplitOptions.RemoveEmptyEntries);
         var first = words.Length > 0 ? Keyword(words[0]) : null;
         TerminalNode node = null;
-        if (first != null && first.isVerb && words.Length > 1)
+        if (first != null && currentNode != null && currentNode.isConfirmationNode)
+            node = currentNode.terminalOptions.FirstOrDefault(n => n.noun == first)?.result;
+        if (node == null && first != null && first.isVerb && words.Length > 1)
             node = first.compatibleNouns.FirstOrDefault(n => n.noun.word == words[1])?.result;
-        else if (first != null && !first.isVerb)
+        else if (node == null && first != null && !first.isVerb)
             node = first.specialKeywordResult ?? first.defaultVerb?.compatibleNouns.FirstOrDefault(n => n.noun == first)?.result;
-        return node == null ? "[There was no action supplied with the word.]" : TextPostProcess(node.displayText);
+        currentNode = node;
+        if (node == null) return "[There was no action supplied with the word.]";
+        if (node.buyUnlockable)
+        {
+            if (groupCredits < node.itemCost) return TextPostProcess("You could not afford these items!\nYour balance is [playerCredits].\n\n");
+            groupCredits -= node.itemCost;
+            StartOfRound.Instance.SpawnUnlockable(node.shipUnlockableID);
+        }
+        return TextPostProcess(node.displayText);
     }
 
     string TextPostProcess(string text)
