@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using BepInEx.Logging;
+using Unity.Netcode;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -69,6 +70,20 @@ BaseLightIntensity = 150
         }
 
         public Terminal Terminal => UnityEngine.Object.FindObjectOfType<Terminal>();
+
+        /// <summary>The perk's machine last spawned on the ship, or null.</summary>
+        internal PerkMachine Machine(PerkDef perk) => NetworkManager.Singleton.SpawnManager.SpawnedObjects.Values
+            .OrderBy(o => o.NetworkObjectId).Select(o => o.GetComponent<PerkMachine>()).LastOrDefault(m => m != null && m.perkIndex == perk.Index);
+
+        /// <summary>The crew buys the perk's machine at the terminal, with credits enough, and it starts on the ship.</summary>
+        internal PerkMachine BuyMachine(PerkDef perk)
+        {
+            Terminal.groupCredits = 10000;
+            Terminal.TypeLine("buy " + perk.UnlockableName.ToLower().Replace(' ', '-'));
+            Terminal.TypeLine("confirm");
+            GameWorld.Run(0.1f);
+            return Machine(perk);
+        }
     }
 
     [CollectionDefinition("Game")]
