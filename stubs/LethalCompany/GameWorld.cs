@@ -84,6 +84,15 @@ public static class GameWorld
         for (float t = 0f; t < seconds - 1e-4f; t += frame) Engine.RunFrame(frame);
     }
 
+    /// <summary>Scrap spawned in the level as the game spawns it: a copy of its prefab, with a value between its min and max.</summary>
+    public static GrabbableObject SpawnScrap(Item item, Vector3 position)
+    {
+        var grab = UnityEngine.Object.Instantiate(item.spawnPrefab, position, Quaternion.identity).GetComponent<GrabbableObject>();
+        grab.scrapValue = item.minValue + (int)(UnityEngine.Random.value * (item.maxValue - item.minValue));
+        grab.NetworkObject.Spawn();
+        return grab;
+    }
+
     // A scene object whose fields are in place before its Awake, as when Unity loads a scene.
     static T Scene<T>(string name, Action<T> setup) where T : Component
     {

@@ -93,10 +93,16 @@ public class HUDManager : NetworkBehaviour
     public GameObject HUDContainer;
     public Image[] itemSlotIconFrames;
     public Image[] itemSlotIcons;
+    // Stand-in only: the last tip on screen, for the host driver to read.
+    public string tipHeader, tipBody;
 
     void Awake() => Instance = this;
 
-    public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "LC_Tip1") { }
+    public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "LC_Tip1")
+    {
+        tipHeader = headerText;
+        tipBody = bodyText;
+    }
 
     public void UpdateHealthUI(int health, bool hurtPlayer = true) { }
 

@@ -57,6 +57,12 @@ namespace GameNetcodeStuff
 
         public void SwitchToItemSlot(int slot, GrabbableObject fillSlotWithItem = null)
         {
+            if (fillSlotWithItem != null)
+            {
+                ItemSlots[slot] = fillSlotWithItem;
+                fillSlotWithItem.isHeld = true;
+                fillSlotWithItem.playerHeldBy = this;
+            }
             currentItemSlot = slot;
             currentlyHeldObjectServer = ItemSlots[slot];
         }

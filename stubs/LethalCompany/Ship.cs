@@ -32,6 +32,12 @@ public class InteractTrigger : NetworkBehaviour
     public InteractEvent onStopInteract = new InteractEvent();
     public InteractEvent onCancelAnimation = new InteractEvent();
     public InteractEventFloat holdingInteractEvent = new InteractEventFloat();
+
+    /// <summary>A player looks at the trigger and presses the interact key.</summary>
+    public void Interact(Transform playerTransform)
+    {
+        if (interactable) onInteract.Invoke(playerTransform.GetComponent<PlayerControllerB>());
+    }
 }
 
 public class AutoParentToShip : MonoBehaviour

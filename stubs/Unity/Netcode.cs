@@ -113,6 +113,8 @@ namespace Unity.Netcode
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced) =>
             Outbox.Add((messageName, clientId, messageStream.ToArray()));
 
+        /// <summary>Stand-in only: a message from another client reaches the handler registered under its name.</summary>
+        public void Deliver(string messageName, ulong senderClientId, byte[] data) => handlers[messageName](senderClientId, new FastBufferReader(data));
     }
 
     public struct FastBufferWriter : IDisposable
