@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using BepInEx.Logging;
+using GameNetcodeStuff;
 using Unity.Netcode;
 using Xunit;
 
@@ -70,6 +71,26 @@ BaseLightIntensity = 150
         }
 
         public Terminal Terminal => UnityEngine.Object.FindObjectOfType<Terminal>();
+
+        public PlayerControllerB Local => GameNetworkManager.Instance.localPlayerController;
+
+        public PlayerControllerB Player(int index) => StartOfRound.Instance.allPlayerScripts[index];
+
+        /// <summary>The local player drinks the perk at its machine, bought first if none is on the ship, to the end of the drink.</summary>
+        internal void Drink(PerkDef perk)
+        {
+            var machine = Machine(perk) ?? BuyMachine(perk);
+            Terminal.groupCredits = Math.Max(Terminal.groupCredits, perk.DrinkPrice.Value);
+            machine.trigger.Interact(Local.transform);
+            GameWorld.Run(3f);
+        }
+
+        /// <summary>The ship is reset and a new day begins: no perks, full health, machines open again.</summary>
+        public void Wipe()
+        {
+            StartOfRound.Instance.ResetShip();
+            StartOfRound.Instance.ReviveDeadPlayers();
+        }
 
         /// <summary>The perk's machine last spawned on the ship, or null.</summary>
         internal PerkMachine Machine(PerkDef perk) => NetworkManager.Singleton.SpawnManager.SpawnedObjects.Values
