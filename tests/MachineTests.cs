@@ -83,9 +83,15 @@ namespace CyleTia.Tests
             Assert.Same(perk.Jingle, sources[0].clip);
             Assert.True(sources[0].isPlaying);
 
-            GameWorld.Run(2f);
+            // A drink's buy sound stops the jingle, and a jingle never cuts the buy sound.
+            var messages = NetworkManager.Singleton.CustomMessagingManager;
+            machine.trigger.Interact(game.Local.transform);
+            Assert.Equal((false, true, perk.Buy), (sources[0].isPlaying, sources[1].isPlaying, sources[1].clip));
+            messages.Deliver("CyleTia.PerkJingle", 0, BitConverter.GetBytes(perk.Index).Concat(new byte[4]).ToArray());
             Assert.False(sources[0].isPlaying);
-            var outbox = NetworkManager.Singleton.CustomMessagingManager.Outbox;
+            GameWorld.Run(3f);
+            game.Wipe();
+            var outbox = messages.Outbox;
             int sent = outbox.Count;
             GameWorld.Run(perk.JingleInterval.Value, 1f);
             Assert.Equal(new ulong[] { 1, 2, 3 }, outbox.Skip(sent)
