@@ -3,6 +3,7 @@ using System.Linq;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;
+using static CyleTia.Tests.GameFixture;
 
 namespace CyleTia.Tests
 {
@@ -14,8 +15,6 @@ namespace CyleTia.Tests
         public DrinkTests(GameFixture game) { this.game = game; }
 
         static CustomMessagingManager Messages => NetworkManager.Singleton.CustomMessagingManager;
-
-        static byte[] Ints(int a, int b) => BitConverter.GetBytes(a).Concat(BitConverter.GetBytes(b)).ToArray();
 
         static HUDManager Hud => HUDManager.Instance;
 

@@ -92,6 +92,9 @@ BaseLightIntensity = 150
             StartOfRound.Instance.ReviveDeadPlayers();
         }
 
+        /// <summary>A message payload of two ints, as the mod writes them.</summary>
+        public static byte[] Ints(int a, int b) => BitConverter.GetBytes(a).Concat(BitConverter.GetBytes(b)).ToArray();
+
         /// <summary>The perk's machine last spawned on the ship, or null.</summary>
         internal PerkMachine Machine(PerkDef perk) => NetworkManager.Singleton.SpawnManager.SpawnedObjects.Values
             .OrderBy(o => o.NetworkObjectId).Select(o => o.GetComponent<PerkMachine>()).LastOrDefault(m => m != null && m.perkIndex == perk.Index);

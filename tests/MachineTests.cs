@@ -3,6 +3,7 @@ using System.Linq;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;
+using static CyleTia.Tests.GameFixture;
 
 namespace CyleTia.Tests
 {
@@ -87,7 +88,7 @@ namespace CyleTia.Tests
             var messages = NetworkManager.Singleton.CustomMessagingManager;
             machine.trigger.Interact(game.Local.transform);
             Assert.Equal((false, true, perk.Buy), (sources[0].isPlaying, sources[1].isPlaying, sources[1].clip));
-            messages.Deliver("CyleTia.PerkJingle", 0, BitConverter.GetBytes(perk.Index).Concat(new byte[4]).ToArray());
+            messages.Deliver("CyleTia.PerkJingle", 0, Ints(perk.Index, 0));
             Assert.False(sources[0].isPlaying);
             GameWorld.Run(3f);
             game.Wipe();
