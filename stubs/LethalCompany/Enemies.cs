@@ -42,5 +42,13 @@ public class HoarderBugAI : EnemyAI
 public class Landmine : NetworkBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void SpawnExplosion(Vector3 explosionPosition, bool spawnExplosionEffect = false, float killRange = 1f, float damageRange = 1f) { }
+    public static void SpawnExplosion(Vector3 explosionPosition, bool spawnExplosionEffect = false, float killRange = 1f, float damageRange = 1f)
+    {
+        foreach (var p in StartOfRound.Instance.allPlayerScripts)
+        {
+            float distance = Vector3.Distance(p.transform.position, explosionPosition);
+            if (distance < killRange) p.KillPlayer(Vector3.up * 20f, true, CauseOfDeath.Blast);
+            else if (distance < damageRange) p.DamagePlayer(50, causeOfDeath: CauseOfDeath.Blast);
+        }
+    }
 }

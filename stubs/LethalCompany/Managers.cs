@@ -106,6 +106,10 @@ public class HUDManager : NetworkBehaviour
 
     public void UpdateHealthUI(int health, bool hurtPlayer = true) { }
 
+    // Nothing is drawn here; other mods patch it.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void LateUpdate() { }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool HoldInteractionFill(float timeToHold, float speedMultiplier = 1f) => false;
 }

@@ -33,6 +33,10 @@ namespace GameNetcodeStuff
         public bool isTypingChat;
         public bool inTerminalMenu;
         public bool isInsideFactory;
+        // Stand-in only: what the player's input asks for (x sideways, y forward or up a ladder), sprinting, on a ladder.
+        public Vector2 moveInputVector;
+        public bool isSprinting;
+        public bool isClimbingLadder;
 
         public bool AllowPlayerDeath() => true;
 
@@ -78,8 +82,17 @@ namespace GameNetcodeStuff
         [MethodImpl(MethodImplOptions.NoInlining)]
         void ScrollMouse_performed(InputAction.CallbackContext context) { }
 
+        /// <summary>Walks by movementSpeed (a slope slows it by slopeIntensity), climbs by climbSpeed on a ladder, and the
+        /// sprint meter refills in 10 s while not sprinting.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void Update() { }
+        void Update()
+        {
+            if (isPlayerDead) return;
+            float dt = Time.deltaTime;
+            if (isClimbingLadder) transform.position += Vector3.up * (moveInputVector.y * climbSpeed * dt);
+            else transform.position += transform.rotation * new Vector3(moveInputVector.x, 0f, moveInputVector.y) * (movementSpeed * (1f - Mathf.Clamp01(slopeIntensity)) * dt);
+            if (!isSprinting) sprintMeter = Mathf.Min(1f, sprintMeter + dt / 10f);
+        }
     }
 
     public class QuickMenuManager : MonoBehaviour
