@@ -49,7 +49,7 @@ BaseLightIntensity = 150
             Directory.CreateDirectory(Path.Combine(Root, "BepInEx", "config"));
             File.WriteAllText(ConfigPath, OlderConfig);
             Logger.Listeners.Add(this);
-            GameWorld.Boot(Root, new[] { typeof(Plugin).Assembly, typeof(LethalLib.Plugin).Assembly });
+            GameWorld.Boot(Root, new[] { typeof(Plugin).Assembly, typeof(LethalLib.Plugin).Assembly, typeof(LethalRegeneration.Plugin).Assembly });
             GameWorld.Run(1f);
         }
 
