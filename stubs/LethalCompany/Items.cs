@@ -28,6 +28,12 @@ public class GrabbableObject : NetworkBehaviour
     public Transform radarIcon;
     public bool isHeld;
     public PlayerControllerB playerHeldBy;
+
+    /// <summary>The player uses the held item (left click).</summary>
+    public virtual void ItemActivate(bool used, bool buttonDown = true) { }
+
+    /// <summary>The player's other item key (right: the reload key).</summary>
+    public virtual void ItemInteractLeftRight(bool right) { }
 }
 
 public class PhysicsProp : GrabbableObject { }
@@ -39,12 +45,30 @@ public class Shovel : GrabbableObject
     public bool reelingUp;
     public int shovelHitForce = 1;
 
+    public override void ItemActivate(bool used, bool buttonDown = true)
+    {
+        if (!reelingUp) StartCoroutine(reelUpShovel());
+    }
+
     IEnumerator reelUpShovel()
     {
         reelingUp = true;
         yield return new WaitForSeconds(0.35f);
         yield return new WaitForSeconds(0.13f);
+        HitShovel();
         reelingUp = false;
+    }
+
+    // Every enemy within reach of the holder is hit.
+    void HitShovel()
+    {
+        var holder = playerHeldBy.transform;
+        foreach (var enemy in RoundManager.Instance.SpawnedEnemies)
+        {
+            var toEnemy = enemy.transform.position - holder.position;
+            if (!enemy.isEnemyDead && toEnemy.magnitude < 1.5f)
+                enemy.HitEnemyOnLocalClient(shovelHitForce, holder.rotation * new Vector3(0f, 0f, 1f), playerHeldBy, true);
+        }
     }
 }
 
@@ -57,6 +81,11 @@ public class ShotgunItem : GrabbableObject
     public void ShootGunAndSync(bool heldByPlayer)
     {
         if (shellsLoaded > 0) shellsLoaded--;
+    }
+
+    public override void ItemInteractLeftRight(bool right)
+    {
+        if (right && !isReloading && shellsLoaded < 2) StartCoroutine(reloadGunAnimation());
     }
 
     IEnumerator reloadGunAnimation()

@@ -95,6 +95,7 @@ public class HUDManager : NetworkBehaviour
     public Image[] itemSlotIcons;
     // Stand-in only: the last tip on screen, for the host driver to read.
     public string tipHeader, tipBody;
+    public float holdFillAmount;
 
     void Awake() => Instance = this;
 
@@ -111,7 +112,13 @@ public class HUDManager : NetworkBehaviour
     void LateUpdate() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool HoldInteractionFill(float timeToHold, float speedMultiplier = 1f) => false;
+    public bool HoldInteractionFill(float timeToHold, float speedMultiplier = 1f)
+    {
+        holdFillAmount += Time.deltaTime * speedMultiplier;
+        if (holdFillAmount < timeToHold) return false;
+        holdFillAmount = 0f;
+        return true;
+    }
 }
 
 public class RoundManager : NetworkBehaviour

@@ -66,6 +66,7 @@ namespace GameNetcodeStuff
                 ItemSlots[slot] = fillSlotWithItem;
                 fillSlotWithItem.isHeld = true;
                 fillSlotWithItem.playerHeldBy = this;
+                carryWeight += fillSlotWithItem.itemProperties.weight - 1f;
             }
             currentItemSlot = slot;
             currentlyHeldObjectServer = ItemSlots[slot];
@@ -76,7 +77,9 @@ namespace GameNetcodeStuff
             var item = ItemSlots[itemSlot];
             ItemSlots[itemSlot] = null;
             if (item == currentlyHeldObjectServer) currentlyHeldObjectServer = null;
-            if (item != null) Destroy(item.gameObject);
+            if (item == null) return;
+            carryWeight -= item.itemProperties.weight - 1f;
+            Destroy(item.gameObject);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
