@@ -186,7 +186,7 @@ namespace CyleTia.Tests
 
             float chance = Perks.EPopAmmoChance.Value;
             Perks.EPopAmmoChance.Value = 100f;
-            var gun = (ShotgunItem)GameWorld.SpawnScrap(StartOfRound.Instance.allItemsList.itemsList.First(i => i.itemName == "Shotgun"), Vector3.zero);
+            var gun = (ShotgunItem)SpawnItem("Shotgun");
             me.SwitchToItemSlot(1, gun);
             gun.ShootGunAndSync(true);
             GameWorld.Run(0.02f);

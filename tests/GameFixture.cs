@@ -95,6 +95,32 @@ BaseLightIntensity = 150
         /// <summary>A message payload of two ints, as the mod writes them.</summary>
         public static byte[] Ints(int a, int b) => BitConverter.GetBytes(a).Concat(BitConverter.GetBytes(b)).ToArray();
 
+        /// <summary>An item of the game's item list spawned at the player's feet, as the level spawns it.</summary>
+        public static GrabbableObject SpawnItem(string itemName) =>
+            GameWorld.SpawnScrap(StartOfRound.Instance.allItemsList.itemsList.First(i => i.itemName == itemName), UnityEngine.Vector3.zero);
+
+        /// <summary>An enemy of a new kind, spawned on the network and in the round's enemy list.</summary>
+        public static T SpawnEnemy<T>(string kind, UnityEngine.Vector3 position, float stunTimeMultiplier = 1f) where T : EnemyAI
+        {
+            var go = new UnityEngine.GameObject(kind);
+            go.transform.position = position;
+            go.AddComponent<NetworkObject>();
+            var enemy = go.AddComponent<T>();
+            enemy.enemyType = UnityEngine.ScriptableObject.CreateInstance<EnemyType>();
+            enemy.enemyType.enemyName = kind;
+            enemy.enemyType.stunTimeMultiplier = stunTimeMultiplier;
+            enemy.NetworkObject.Spawn();
+            RoundManager.Instance.SpawnedEnemies.Add(enemy);
+            return enemy;
+        }
+
+        /// <summary>The enemy leaves the round.</summary>
+        public static void Despawn(EnemyAI enemy)
+        {
+            RoundManager.Instance.SpawnedEnemies.Remove(enemy);
+            UnityEngine.Object.Destroy(enemy.gameObject);
+        }
+
         /// <summary>The perk's machine last spawned on the ship, or null.</summary>
         internal PerkMachine Machine(PerkDef perk) => NetworkManager.Singleton.SpawnManager.SpawnedObjects.Values
             .OrderBy(o => o.NetworkObjectId).Select(o => o.GetComponent<PerkMachine>()).LastOrDefault(m => m != null && m.perkIndex == perk.Index);

@@ -95,7 +95,9 @@ namespace CyleTia.Tests
             var outbox = messages.Outbox;
             int sent = outbox.Count;
             GameWorld.Run(perk.JingleInterval.Value, 1f);
-            Assert.Equal(new ulong[] { 1, 2, 3 }, outbox.Skip(sent)
+            // Each machine of the perk on the ship (other tests may have bought one) repeats its own jingle.
+            int machines = NetworkManager.Singleton.SpawnManager.SpawnedObjects.Values.Count(o => o.GetComponent<PerkMachine>()?.perkIndex == perk.Index);
+            Assert.Equal(Enumerable.Repeat(new ulong[] { 1, 2, 3 }, machines).SelectMany(t => t), outbox.Skip(sent)
                 .Where(m => m.name == "CyleTia.PerkJingle" && BitConverter.ToInt32(m.data, 0) == perk.Index).Select(m => m.target));
         }
 
