@@ -64,11 +64,8 @@ public class Shovel : GrabbableObject
     {
         var holder = playerHeldBy.transform;
         foreach (var enemy in RoundManager.Instance.SpawnedEnemies)
-        {
-            var toEnemy = enemy.transform.position - holder.position;
-            if (!enemy.isEnemyDead && toEnemy.magnitude < 1.5f)
+            if (!enemy.isEnemyDead && Vector3.Distance(enemy.transform.position, holder.position) < 1.5f)
                 enemy.HitEnemyOnLocalClient(shovelHitForce, holder.rotation * new Vector3(0f, 0f, 1f), playerHeldBy, true);
-        }
     }
 }
 

@@ -95,7 +95,7 @@ public class HUDManager : NetworkBehaviour
     public Image[] itemSlotIcons;
     // Stand-in only: the last tip on screen, for the host driver to read.
     public string tipHeader, tipBody;
-    public float holdFillAmount;
+    float holdFillAmount;
 
     void Awake() => Instance = this;
 
