@@ -88,12 +88,8 @@ namespace CyleTia.Tests
         {
             var perk = Perks.Stamin;
             var machine = game.BuyMachine(perk);
-            var network = NetworkManager.Singleton;
             var client = game.Player(1);
-            network.IsServer = false;
-            network.LocalClientId = 1;
-            GameNetworkManager.Instance.localPlayerController = client;
-            try
+            game.AsClient(() =>
             {
                 int credits = game.Terminal.groupCredits, sent = Messages.Outbox.Count;
                 machine.trigger.Interact(client.transform);
@@ -111,14 +107,8 @@ namespace CyleTia.Tests
                 Messages.Deliver("CyleTia.PerkFx", 0, Ints(perk.Index, 2));
                 Assert.NotNull(game.Player(2).gameplayCamera.transform.Find("JuggernogBottleDrink"));
                 GameWorld.Run(3f);
-            }
-            finally
-            {
-                network.IsServer = true;
-                network.LocalClientId = 0;
-                GameNetworkManager.Instance.localPlayerController = game.Player(0);
-                game.Wipe();
-            }
+            });
+            game.Wipe();
         }
 
         [Fact]

@@ -95,9 +95,27 @@ BaseLightIntensity = 150
         /// <summary>A message payload of two ints, as the mod writes them.</summary>
         public static byte[] Ints(int a, int b) => BitConverter.GetBytes(a).Concat(BitConverter.GetBytes(b)).ToArray();
 
+        /// <summary>The game's item of that name.</summary>
+        public static Item ItemNamed(string itemName) => StartOfRound.Instance.allItemsList.itemsList.First(i => i.itemName == itemName);
+
         /// <summary>An item of the game's item list spawned at the player's feet, as the level spawns it.</summary>
-        public static GrabbableObject SpawnItem(string itemName) =>
-            GameWorld.SpawnScrap(StartOfRound.Instance.allItemsList.itemsList.First(i => i.itemName == itemName), UnityEngine.Vector3.zero);
+        public static GrabbableObject SpawnItem(string itemName) => GameWorld.SpawnScrap(ItemNamed(itemName), UnityEngine.Vector3.zero);
+
+        /// <summary>Runs the steps in this process as client 1, whose player is the local one, then makes it the host again.</summary>
+        public void AsClient(Action steps)
+        {
+            var network = NetworkManager.Singleton;
+            network.IsServer = false;
+            network.LocalClientId = 1;
+            GameNetworkManager.Instance.localPlayerController = Player(1);
+            try { steps(); }
+            finally
+            {
+                network.IsServer = true;
+                network.LocalClientId = 0;
+                GameNetworkManager.Instance.localPlayerController = Player(0);
+            }
+        }
 
         /// <summary>An enemy of a new kind, spawned on the network and in the round's enemy list.</summary>
         public static T SpawnEnemy<T>(string kind, UnityEngine.Vector3 position, float stunTimeMultiplier = 1f) where T : EnemyAI

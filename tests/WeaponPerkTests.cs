@@ -139,7 +139,7 @@ namespace CyleTia.Tests
         public void ElementalPopStretchesBatteriesZapsOnAHitAndKeepsAShellAfterTheSharedCooldown()
         {
             var me = game.Local;
-            var flashlight = StartOfRound.Instance.allItemsList.itemsList.First(i => i.itemName == "Flashlight");
+            var flashlight = ItemNamed("Flashlight");
             var shovel = (Shovel)SpawnItem("Shovel");
             var gun = (ShotgunItem)SpawnItem("Shotgun");
             me.SwitchToItemSlot(1, gun);
@@ -223,15 +223,11 @@ namespace CyleTia.Tests
 
             game.Drink(Perks.EPop);
             GameWorld.Run(Perks.EPopCooldown.Value);
-            var network = NetworkManager.Singleton;
             var client = game.Player(1);
             var shovel = (Shovel)SpawnItem("Shovel");
             client.SwitchToItemSlot(0, shovel);
             Perks.EPopHitChance.Value = Perks.EPopZapChance.Value = 100f;
-            network.IsServer = false;
-            network.LocalClientId = 1;
-            GameNetworkManager.Instance.localPlayerController = client;
-            try
+            game.AsClient(() =>
             {
                 sent = Messages.Outbox.Count;
                 enemy.HitEnemyOnLocalClient(1, default, client, true);
@@ -241,15 +237,9 @@ namespace CyleTia.Tests
                 Assert.Equal(Effect(enemy, 0, 1), request.data);
                 Messages.Deliver("CyleTia.EPopFx", 0, request.data);
                 Assert.Equal(3f, enemy.stunNormalizedTimer);
-            }
-            finally
-            {
-                network.IsServer = true;
-                network.LocalClientId = 0;
-                GameNetworkManager.Instance.localPlayerController = game.Player(0);
-                Perks.EPopHitChance.Value = 25f;
-                Perks.EPopZapChance.Value = 75f;
-            }
+            });
+            Perks.EPopHitChance.Value = 25f;
+            Perks.EPopZapChance.Value = 75f;
             game.Wipe();
             client.DestroyItemInSlotAndSync(0);
             Despawn(enemy);
