@@ -173,6 +173,7 @@ public static class GameWorld
         Item("Pill bottle", typeof(PhysicsProp), i => { i.isScrap = true; i.minValue = 20; i.maxValue = 50; });
         Item("Shovel", typeof(Shovel), i => { i.weight = 1.18f; i.twoHanded = false; });
         Item("Shotgun", typeof(ShotgunItem), i => { i.isScrap = true; i.weight = 1.16f; });
+        Item("Large axle", typeof(PhysicsProp), i => { i.isScrap = true; i.twoHanded = true; i.weight = 1.16f; });
         Item("Kitchen knife", typeof(KnifeItem), i => { i.isScrap = true; i.weight = 1f; });
         var explosion = Child(Prefabs.transform, "StunGrenadeExplosion");
         explosion.AddHDLight(HDLightTypeAndShape.Point).EnableShadows(true);

@@ -70,6 +70,7 @@ namespace GameNetcodeStuff
             }
             currentItemSlot = slot;
             currentlyHeldObjectServer = ItemSlots[slot];
+            twoHanded = currentlyHeldObjectServer != null && currentlyHeldObjectServer.itemProperties.twoHanded;
         }
 
         public void DestroyItemInSlotAndSync(int itemSlot)
@@ -82,8 +83,13 @@ namespace GameNetcodeStuff
             Destroy(item.gameObject);
         }
 
+        /// <summary>The mouse wheel: the next slot, unless a two-handed item is in hand.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void ScrollMouse_performed(InputAction.CallbackContext context) { }
+        void ScrollMouse_performed(InputAction.CallbackContext context)
+        {
+            if (twoHanded) return;
+            SwitchToItemSlot((currentItemSlot + 1) % ItemSlots.Length);
+        }
 
         /// <summary>Walks by movementSpeed (a slope slows it by slopeIntensity), climbs by climbSpeed on a ladder, and the
         /// sprint meter refills in 10 s while not sprinting.</summary>

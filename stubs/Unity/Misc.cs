@@ -53,7 +53,9 @@ namespace UnityEngine.InputSystem
 
     public sealed class KeyControl
     {
-        public bool wasPressedThisFrame { get; internal set; }
+        internal int pressedFrame = -1;
+
+        public bool wasPressedThisFrame => pressedFrame == Time.frameCount;
     }
 
     public sealed class Keyboard
@@ -71,6 +73,8 @@ namespace UnityEngine.InputSystem
             }
         }
 
+        /// <summary>Stand-in only: the player presses the key, which reads as pressed during the next frame.</summary>
+        public void Press(Key key) => this[key].pressedFrame = Time.frameCount + 1;
     }
 
     public class InputAction
