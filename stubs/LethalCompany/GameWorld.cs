@@ -43,13 +43,14 @@ public static class GameWorld
         StartSession();
     }
 
-    /// <summary>A new session: the ship, the terminal, the HUD and the round, then StartOfRound starts. The previous
-    /// session's objects go first, and for one frame there is no ship.</summary>
+    /// <summary>A new session of the same save file: the ship, the terminal, the HUD and the round, then StartOfRound starts,
+    /// and the players join it at full health. The previous session's objects go first, and for one frame there is no ship.</summary>
     public static void StartSession()
     {
         foreach (var go in Session) UnityEngine.Object.DestroyImmediate(go);
         if (Session.Count > 0) Engine.RunFrame(0.02f);
         Session.Clear();
+        foreach (var p in Players) p.health = 100;
         var ship = new GameObject("Ship");
         Session.Add(ship);
         var shipAudio = ship.AddComponent<AudioSource>();
