@@ -14,8 +14,6 @@ namespace CyleTia.Tests
 
         public DrinkTests(GameFixture game) { this.game = game; }
 
-        static CustomMessagingManager Messages => NetworkManager.Singleton.CustomMessagingManager;
-
         static HUDManager Hud => HUDManager.Instance;
 
         [Fact]

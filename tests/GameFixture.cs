@@ -76,6 +76,9 @@ BaseLightIntensity = 150
 
         public PlayerControllerB Player(int index) => StartOfRound.Instance.allPlayerScripts[index];
 
+        /// <summary>The named messages: what this peer sent, and a way to deliver one from another peer.</summary>
+        public static CustomMessagingManager Messages => NetworkManager.Singleton.CustomMessagingManager;
+
         /// <summary>The local player drinks the perk at its machine, bought first if none is on the ship, to the end of the drink.</summary>
         internal void Drink(PerkDef perk)
         {

@@ -85,14 +85,13 @@ namespace CyleTia.Tests
             Assert.True(sources[0].isPlaying);
 
             // A drink's buy sound stops the jingle, and a jingle never cuts the buy sound.
-            var messages = NetworkManager.Singleton.CustomMessagingManager;
             machine.trigger.Interact(game.Local.transform);
             Assert.Equal((false, true, perk.Buy), (sources[0].isPlaying, sources[1].isPlaying, sources[1].clip));
-            messages.Deliver("CyleTia.PerkJingle", 0, Ints(perk.Index, 0));
+            Messages.Deliver("CyleTia.PerkJingle", 0, Ints(perk.Index, 0));
             Assert.False(sources[0].isPlaying);
             GameWorld.Run(3f);
             game.Wipe();
-            var outbox = messages.Outbox;
+            var outbox = Messages.Outbox;
             int sent = outbox.Count;
             GameWorld.Run(perk.JingleInterval.Value, 1f);
             // Each machine of the perk on the ship (other tests may have bought one) repeats its own jingle.

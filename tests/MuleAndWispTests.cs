@@ -23,8 +23,6 @@ namespace CyleTia.Tests
 
         public MuleAndWispTests(GameFixture game) { this.game = game; }
 
-        static CustomMessagingManager Messages => NetworkManager.Singleton.CustomMessagingManager;
-
         static HUDManager Hud => HUDManager.Instance;
 
         static ulong[] SentTo(string message) => Messages.Outbox.Where(m => m.name == message).Select(m => m.target).ToArray();

@@ -4,6 +4,7 @@ using System.Linq;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;
+using static CyleTia.Tests.GameFixture;
 
 namespace CyleTia.Tests
 {
@@ -15,8 +16,6 @@ namespace CyleTia.Tests
         readonly GameFixture game;
 
         public SaveTests(GameFixture game) { this.game = game; }
-
-        static CustomMessagingManager Messages => NetworkManager.Singleton.CustomMessagingManager;
 
         ulong SteamId(int player) => game.Player(player).playerSteamId;
 

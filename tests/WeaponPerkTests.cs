@@ -35,8 +35,6 @@ namespace CyleTia.Tests
 
         public WeaponPerkTests(GameFixture game) { this.game = game; }
 
-        static CustomMessagingManager Messages => NetworkManager.Singleton.CustomMessagingManager;
-
         [Fact]
         public void SpeedColaQuickensSwingsReloadsHoldsAndLaddersAndLightensShovelsUntilLost()
         {
