@@ -139,7 +139,7 @@ namespace CyleTia.Tests
             var cap = GameWorld.SpawnScrap(perk.CapItem, new Vector3(5f, 0f, 5f));
             GameWorld.Run(0.02f);
             var node = cap.GetComponentInChildren<ScanNodeProperties>();
-            Assert.Equal((2, 25), (node.nodeType, node.scrapValue));
+            Assert.Equal((2, Perks.CapValue.Value), (node.nodeType, node.scrapValue));
             Assert.Same(RoundManager.Instance.mapPropsContainer.transform, cap.radarIcon.parent);
 
             me.SwitchToItemSlot(0, cap);

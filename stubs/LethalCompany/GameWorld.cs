@@ -85,11 +85,11 @@ public static class GameWorld
         for (float t = 0f; t < seconds - 1e-4f; t += frame) Engine.RunFrame(frame);
     }
 
-    /// <summary>Scrap spawned in the level as the game spawns it: a copy of its prefab, with a value between its min and max.</summary>
+    /// <summary>Scrap spawned in the level as the game spawns it: a copy of its prefab, with a value between its min and max times the scrap value multiplier (0.4).</summary>
     public static GrabbableObject SpawnScrap(Item item, Vector3 position)
     {
         var grab = UnityEngine.Object.Instantiate(item.spawnPrefab, position, Quaternion.identity).GetComponent<GrabbableObject>();
-        grab.scrapValue = item.minValue + (int)(UnityEngine.Random.value * (item.maxValue - item.minValue));
+        grab.scrapValue = (int)((item.minValue + (int)(UnityEngine.Random.value * (item.maxValue - item.minValue))) * 0.4f);
         grab.NetworkObject.Spawn();
         return grab;
     }
