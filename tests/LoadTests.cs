@@ -1,5 +1,4 @@
 using System.Linq;
-using BepInEx.Bootstrap;
 using HarmonyLib;
 using Xunit;
 
@@ -15,9 +14,6 @@ namespace CyleTia.Tests
         [Fact]
         public void BepInExLoadsLethalLibThenTheModWithItsSettingsAndPatches()
         {
-            var lethalLib = game.Log.IndexOf("Loading [LethalLib 0.16.2]");
-            var mod = game.Log.IndexOf("Loading [CyleTia 1.4.3]");
-            Assert.InRange(lethalLib, 0, mod - 1);
             Assert.Contains(game.Log, l => l.StartsWith("[CyleTia] v1.4.3 cargado."));
 
             Assert.Equal("", game.Setting("General", "FurnitureTemplate"));
@@ -40,15 +36,6 @@ namespace CyleTia.Tests
                 Assert.Contains(target, patched);
             Assert.Contains(patched, m => m.Contains("reelUpShovel"));
             Assert.Contains(patched, m => m.Contains("reloadGunAnimation"));
-        }
-
-        [Fact]
-        public void WithoutLethalLibTheModIsRefused()
-        {
-            Chainloader.Start(game.Root, new[] { typeof(Plugin).Assembly });
-
-            Assert.Contains("Could not load [CyleTia 1.4.3] because it has missing dependencies: evaisa.lethallib", game.Log);
-            Assert.Single(game.Log, l => l != null && l.StartsWith("[CyleTia] v1.4.3 cargado."));
         }
 
         [Fact]

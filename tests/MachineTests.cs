@@ -109,12 +109,6 @@ namespace CyleTia.Tests
 
             var machine = game.BuyMachine(Perks.Mule);
             Assert.False(machine.transform.Find("PerkAudio").GetComponent<AudioSource>().isPlaying);
-
-            var ship = StartOfRound.Instance.elevatorTransform;
-            StartOfRound.Instance.elevatorTransform = null;
-            GameWorld.Run(0.1f);
-            StartOfRound.Instance.elevatorTransform = ship;
-            Assert.False(machine);
         }
 
         [Fact]

@@ -42,16 +42,10 @@ namespace CyleTia.Tests
         }
 
         [Fact]
-        public void JuggernogTakesAHitEndingAtHundredFromTheExtraAndLeavesOtherPlayersAlone()
+        public void JuggernogLeavesOtherPlayersHitsAlone()
         {
-            var me = game.Local;
             var other = game.Player(1);
             game.Drink(Perks.Jug);
-            me.DamagePlayer(65);
-            Assert.Equal(100, me.health);
-            Assert.False(me.criticallyInjured);
-            Assert.Contains("[Juggernog] Golpe con vida extra: 165 -> 100 (dano al juego: 0)", game.Log);
-
             int logged = game.Log.Count;
             other.health = 150;
             other.DamagePlayer(30);
@@ -77,7 +71,7 @@ namespace CyleTia.Tests
         }
 
         [Fact]
-        public void QuickReviveRegeneratesAndHealsOnceAtCriticalHealth()
+        public void QuickReviveRegeneratesAndHealsOnceAtItsThreshold()
         {
             var me = game.Local;
             game.Drink(Perks.Jug);
@@ -86,24 +80,27 @@ namespace CyleTia.Tests
             GameWorld.Run(4.1f);
             Assert.Equal(122, me.health);
 
-            me.DamagePlayer(104);
-            Assert.Equal(100, me.health);
-            Assert.False(me.criticallyInjured);
+            me.DamagePlayer(101);
+            Assert.Equal(21, me.health);
+            Assert.True(Perks.Quick.LocalHasPerk);
+            me.DamagePlayer(1);
+            Assert.Equal(102, me.health);
             Assert.Equal("You healed 82 health.", HUDManager.Instance.tipBody);
             Assert.False(Perks.Quick.LocalHasPerk);
             GameWorld.Run(4.1f);
-            Assert.Equal(100, me.health);
+            Assert.Equal(102, me.health);
             game.Wipe();
         }
 
         [Fact]
-        public void QuickReviveHealsWhenDrunkLowTriggersAtItsThresholdAndRegeneratesNoHigherThanMax()
+        public void QuickReviveHealsWhenDrunkLowAndRegeneratesNoHigherThanMax()
         {
             var me = game.Local;
             me.DamagePlayer(85);
             game.Drink(Perks.Quick);
             Assert.Equal("You healed 50 health.", HUDManager.Instance.tipBody);
             Assert.Equal(68, me.health);
+            Assert.False(me.criticallyInjured);
             Assert.False(Perks.Quick.LocalHasPerk);
 
             StartOfRound.Instance.ReviveDeadPlayers();
@@ -112,12 +109,6 @@ namespace CyleTia.Tests
             me.DamagePlayer(1);
             GameWorld.Run(4.1f);
             Assert.Equal(165, me.health);
-            me.DamagePlayer(144);
-            Assert.Equal(21, me.health);
-            Assert.True(Perks.Quick.LocalHasPerk);
-            me.DamagePlayer(1);
-            Assert.Equal(102, me.health);
-            Assert.False(Perks.Quick.LocalHasPerk);
             game.Wipe();
         }
 

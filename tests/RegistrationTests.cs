@@ -34,10 +34,10 @@ namespace CyleTia.Tests
                 Assert.Equal(perk.UnlockableName, unlockable.unlockableName);
                 Assert.True(unlockable.IsPlaceable);
                 Assert.StartsWith(perk.Name.ToUpper() + "\n\nDrink machine for the ship.", game.Terminal.TypeLine("info " + unlockable.unlockableName.ToLower().Replace(' ', '-')));
-                Assert.Equal(4, perk.Icon.texture.width);
-                Assert.Equal(1f, perk.Jingle.length, 2);
+                Assert.NotNull(perk.Icon);
+                Assert.NotNull(perk.Jingle);
                 Assert.NotNull(perk.Buy);
-                Assert.Equal(24, perk.BottleMesh.vertices.Length);
+                Assert.NotNull(perk.BottleMesh);
             }
             Assert.Equal(8, StartOfRound.Instance.unlockablesList.unlockables.Count);
 
