@@ -97,7 +97,8 @@ namespace CyleTia
 
         /// <summary>
         /// End (exclusive) of the normal slots: the index of the first HUD frame whose name contains
-        /// "reserved", or the inventory length if there is none.
+        /// "reserved" (the HUD holds the local extra frames, so another player's end moves by its own
+        /// extra count less the local one), or the inventory length if there is none.
         /// </summary>
         private static int NormalEnd(PlayerControllerB p)
         {
@@ -107,7 +108,7 @@ namespace CyleTia
                 for (int i = 0; i < hud.itemSlotIconFrames.Length; i++)
                 {
                     if (hud.itemSlotIconFrames[i] != null && hud.itemSlotIconFrames[i].name.ToLower().Contains("reserved"))
-                        return Mathf.Min(i, p.ItemSlots.Length);
+                        return Mathf.Min(p == Local ? i : i - localExtra + remoteExtra.GetValueOrDefault((int)p.playerClientId), p.ItemSlots.Length);
                 }
             }
             return p.ItemSlots.Length;

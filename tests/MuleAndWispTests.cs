@@ -95,6 +95,40 @@ namespace CyleTia.Tests
         }
 
         [Fact]
+        public void AnotherPlayersMuleSlotsGoBeforeItsReservedOnesWhileTheLocalPlayerHoldsMuleKick()
+        {
+            var me = game.Local;
+            var other = game.Player(2);
+            // Two reserved slots of another mod for every player, with their frames at the end.
+            var last = Hud.itemSlotIconFrames[3];
+            foreach (var name in new[] { "ReservedItemSlot_A", "ReservedItemSlot_B" })
+            {
+                var reserved = UnityEngine.Object.Instantiate(last.gameObject, last.transform.parent).GetComponent<Image>();
+                reserved.name = name;
+                Hud.itemSlotIconFrames = Hud.itemSlotIconFrames.Append(reserved).ToArray();
+                Hud.itemSlotIcons = Hud.itemSlotIcons.Append(reserved.transform.GetChild(0).GetComponent<Image>()).ToArray();
+            }
+            me.ItemSlots = new GrabbableObject[6];
+            var items = new[] { "Pill bottle", "Flashlight", "Shovel" }.Select(SpawnItem).ToArray();
+            other.ItemSlots = new GrabbableObject[] { null, null, null, items[0], items[1], items[2] };
+            game.Drink(Perks.Mule);
+
+            Messages.Deliver("CyleTia.MuleSlots", 2, Ints(2, 1));
+            GameWorld.Run(0.1f);
+            Assert.Equal(new GrabbableObject[] { null, null, null, items[0], null, items[1], items[2] }, other.ItemSlots);
+            Messages.Deliver("CyleTia.MuleSlots", 2, Ints(2, 0));
+            GameWorld.Run(0.1f);
+            Assert.Equal(new GrabbableObject[] { null, null, null, items[0], items[1], items[2] }, other.ItemSlots);
+
+            foreach (var item in items) UnityEngine.Object.Destroy(item.gameObject);
+            other.ItemSlots = new GrabbableObject[4];
+            game.Wipe();
+            GameWorld.Run(0.1f);
+            me.ItemSlots = new GrabbableObject[4];
+            GameWorld.StartSession();
+        }
+
+        [Fact]
         public void AnotherPlayersMuleSlotsComeThroughTheHostOnlyFromThatPlayer()
         {
             var other = game.Player(2);
