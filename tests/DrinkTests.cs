@@ -66,6 +66,9 @@ namespace CyleTia.Tests
             Assert.NotNull(game.Player(1).gameplayCamera.transform.Find("JuggernogBottleDrink"));
             Assert.Equal(2, Request(1, perk));
             Assert.Equal(3, Request(1, perk, useCap: 1));
+            game.Player(1).SwitchToItemSlot(0, GameWorld.SpawnScrap(Perks.Jug.CapItem, Vector3.zero));
+            Assert.Equal(3, Request(1, perk, useCap: 1));
+            game.Player(1).DestroyItemInSlotAndSync(0);
             var cap = GameWorld.SpawnScrap(perk.CapItem, Vector3.zero);
             game.Player(1).SwitchToItemSlot(0, cap);
             Assert.Equal(10, Request(1, perk, useCap: 1));

@@ -1,4 +1,5 @@
 using GameNetcodeStuff;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -164,13 +165,26 @@ namespace CyleTia.Tests
             game.Wipe();
         }
 
+        /// <summary>Another mod's patch that hurts the local player by another cause while a landmine's explosion is spawned.</summary>
+        static void Shrapnel()
+        {
+            var me = GameNetworkManager.Instance.localPlayerController;
+            me.DamagePlayer(30, causeOfDeath: CauseOfDeath.Mauling);
+            me.KillPlayer(Vector3.zero, true, CauseOfDeath.Mauling);
+        }
+
         [Fact]
-        public void PhDFlopperBlocksBlastsOutsideAnExplosionButNothingElse()
+        public void PhDFlopperBlocksBlastsAndWhateverHurtsDuringAnExplosionButNothingElse()
         {
             var me = game.Local;
             game.Drink(Perks.PhD);
             me.KillPlayer(Vector3.zero, true, CauseOfDeath.Blast);
             me.DamagePlayer(30, causeOfDeath: CauseOfDeath.Blast);
+            Assert.Equal((false, 100), (me.isPlayerDead, me.health));
+            var harmony = new Harmony("tests.shrapnel");
+            harmony.Patch(AccessTools.Method(typeof(Landmine), "SpawnExplosion"), new HarmonyMethod(typeof(PlayerPerkTests), nameof(Shrapnel)) { priority = Priority.Last });
+            try { Landmine.SpawnExplosion(new Vector3(50f, 0f, 0f)); }
+            finally { harmony.UnpatchAll(harmony.Id); }
             Assert.Equal((false, 100), (me.isPlayerDead, me.health));
 
             me.DamagePlayer(30, causeOfDeath: CauseOfDeath.Mauling);
