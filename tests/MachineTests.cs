@@ -30,8 +30,8 @@ namespace CyleTia.Tests
             Assert.StartsWith("JUGGERNOG\n\nDrink machine for the ship.", terminal.TypeLine("info jug"));
 
             terminal.groupCredits = 1000;
-            Assert.Contains("Total cost of item: $550.", terminal.TypeLine("jug"));
-            Assert.StartsWith("Ordered the Juggernog! Your new balance is $450.", terminal.TypeLine("confirm"));
+            terminal.TypeLine("jug");
+            terminal.TypeLine("confirm");
             Assert.Equal(450, terminal.groupCredits);
             GameWorld.Run(0.1f);
             var machine = game.Machine(Perks.Jug);

@@ -22,9 +22,8 @@ namespace CyleTia.Tests
             Assert.Contains("[CyleTia] Mueble base: SofaChairContainer", game.Log);
             Assert.Equal(new[]
             {
-                "* Juggernog    //    Price: $550", "* Quick Revive    //    Price: $350", "* Speed Cola    //    Price: $300",
-                "* Stamin-Up    //    Price: $300", "* Elemental Pop    //    Price: $450", "* Mule Kick    //    Price: $400",
-                "* PhD Flopper    //    Price: $325", "* Wisp Tea    //    Price: $450",
+                "* Juggernog: $550", "* Quick Revive: $350", "* Speed Cola: $300", "* Stamin-Up: $300",
+                "* Elemental Pop: $450", "* Mule Kick: $400", "* PhD Flopper: $325", "* Wisp Tea: $450",
             }, game.Terminal.TypeLine("store").Split('\n').Where(l => l.StartsWith("* ")));
 
             foreach (var unlockable in StartOfRound.Instance.unlockablesList.unlockables)

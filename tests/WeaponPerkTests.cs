@@ -25,7 +25,7 @@ namespace CyleTia.Tests
 
     public class Gizmo : GrabbableObject { }
 
-    public class Contraption : GrabbableObject { bool reelingUp; }
+    public class Contraption : GrabbableObject { public bool reelingUp; }
 
     /// <summary>Speed Cola and Elemental Pop on weapons, items and enemies.</summary>
     [Collection("Game")]

@@ -30,7 +30,6 @@ namespace BepInEx.Bootstrap
             var found = assemblies.SelectMany(a => a.GetTypes())
                 .Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract && t.IsDefined(typeof(BepInPlugin)))
                 .ToDictionary(t => t.GetCustomAttribute<BepInPlugin>().GUID);
-            log.LogMessage($"{found.Count} plugins to load");
             if (manager == null) manager = new GameObject("BepInEx_Manager");
             var result = new Dictionary<string, bool>();
             foreach (var guid in found.Keys) Load(guid, found, result);
@@ -44,19 +43,18 @@ namespace BepInEx.Bootstrap
             result[guid] = false;
             var meta = type.GetCustomAttribute<BepInPlugin>();
             var missing = type.GetCustomAttributes<BepInDependency>()
-                .Where(d => d.Flags.HasFlag(BepInDependency.DependencyFlags.HardDependency) && !Load(d.DependencyGUID, found, result))
+                .Where(d => !Load(d.DependencyGUID, found, result))
                 .Select(d => d.DependencyGUID).ToList();
             if (missing.Count > 0)
             {
-                log.LogError($"Could not load [{meta.Name} {meta.Version}] because it has missing dependencies: {string.Join(", ", missing)}");
+                log.LogError($"{meta.Name} {meta.Version} is not loaded: it needs {string.Join(", ", missing)}");
                 return false;
             }
             if (!PluginInfos.ContainsKey(guid))
             {
-                log.LogInfo($"Loading [{meta.Name} {meta.Version}]");
-                var info = new PluginInfo { Metadata = meta, Location = type.Assembly.Location };
-                PluginInfos[guid] = info;
-                info.Instance = (BaseUnityPlugin)manager.AddComponent(type);
+                log.LogInfo($"{meta.Name} {meta.Version} loads");
+                PluginInfos[guid] = new PluginInfo { Location = type.Assembly.Location };
+                manager.AddComponent(type);
             }
             return result[guid] = true;
         }

@@ -52,17 +52,14 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         readonly string path;
-        readonly BepInPlugin owner;
         readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
         // Values read from the file, kept for keys that are not bound yet.
         readonly Dictionary<(string, string), string> stored = new Dictionary<(string, string), string>();
 
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
+        public ConfigFile(string configPath)
         {
             path = configPath;
-            owner = ownerMetadata;
             if (File.Exists(path)) Reload();
-            if (saveOnInit) Save();
         }
 
         void Reload()
@@ -92,12 +89,11 @@ namespace BepInEx.Configuration
         public void Save()
         {
             var sb = new StringBuilder();
-            if (owner != null) sb.Append($"## Settings file was created by plugin {owner.Name} v{owner.Version}\n## Plugin GUID: {owner.GUID}\n");
             foreach (var section in entries.Select(e => e.Section).Concat(stored.Keys.Select(k => k.Item1)).Distinct())
             {
                 sb.Append($"\n[{section}]\n");
                 foreach (var e in entries.Where(e => e.Section == section))
-                    sb.Append($"\n## {e.Description}\n# Default value: {ConfigEntryBase.Write(e.DefaultValue)}\n{e.Key} = {ConfigEntryBase.Write(e.BoxedValue)}\n");
+                    sb.Append($"\n# {e.Description}\n{e.Key} = {ConfigEntryBase.Write(e.BoxedValue)}\n");
                 // Values under keys that nobody has bound stay in the file.
                 foreach (var k in stored.Keys.Where(k => k.Item1 == section && !entries.Any(e => e.Section == section && e.Key == k.Item2)))
                     sb.Append($"\n{k.Item2} = {stored[k]}\n");

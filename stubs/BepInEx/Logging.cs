@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32 }
+    public enum LogLevel { Error, Warning, Info }
 
     public interface ILogListener
     {
@@ -19,7 +19,7 @@ namespace BepInEx.Logging
         public LogLevel Level { get; }
         public ManualLogSource Source { get; }
 
-        public override string ToString() => $"[{Level,-7}:{Source.SourceName,10}] {Data}";
+        public override string ToString() => $"{Source.SourceName} {Level}: {Data}";
     }
 
     public static class Logger
@@ -46,7 +46,6 @@ namespace BepInEx.Logging
 
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
     }
 }

@@ -25,7 +25,7 @@ public class EnemyAI : NetworkBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void HitEnemyOnLocalClient(int force = 1, Vector3 hitDirection = default, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1) { }
+    public void HitEnemyOnLocalClient(int force, Vector3 hitDirection, PlayerControllerB playerWhoHit, bool playHitSFX) { }
 
     void Update()
     {

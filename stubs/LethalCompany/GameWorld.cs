@@ -70,8 +70,8 @@ public static class GameWorld
             t.groupCredits = 1000;
             t.terminalNodes = ScriptableObject.CreateInstance<TerminalNodesList>();
             var store = ScriptableObject.CreateInstance<TerminalNode>();
-            store.displayText = "Welcome to the Company store.\n\nSHIP UPGRADES:\n[unlockablesSelectionList]\n\n";
-            t.terminalNodes.allKeywords = new[] { Keyword("buy", true), Keyword("info", true), Keyword("confirm", false), Keyword("deny", false), Keyword("store", false, store) };
+            store.displayText = "Ship upgrades:\n[unlockablesSelectionList]\n\n";
+            t.terminalNodes.allKeywords = new[] { Keyword("buy", true), Keyword("info", true), Keyword("confirm", false), Keyword("store", false, store) };
         });
         Scene<HUDManager>("HUDManager", BuildHud);
         Scene<RoundManager>("RoundManager", r => Session.Add(r.mapPropsContainer = new GameObject("Environment")));
@@ -198,15 +198,13 @@ public static class GameWorld
         item.name = itemName.Replace(" ", "");
         item.itemName = itemName;
         item.spawnPrefab = go;
-        item.itemIcon = Icon(item.name + "Icon");
         setup(item);
         var grab = (GrabbableObject)go.AddComponent(kind);
         grab.itemProperties = item;
         var scan = Child(go.transform, "ScanNode");
         scan.layer = LayerMask.NameToLayer("ScanNode");
         scan.AddComponent<BoxCollider>().isTrigger = true;
-        var node = scan.AddComponent<ScanNodeProperties>();
-        node.headerText = itemName;
+        scan.AddComponent<ScanNodeProperties>();
         ItemsList.itemsList.Add(item);
         return grab;
     }

@@ -30,7 +30,7 @@ public class GrabbableObject : NetworkBehaviour
     public PlayerControllerB playerHeldBy;
 
     /// <summary>The player uses the held item (left click).</summary>
-    public virtual void ItemActivate(bool used, bool buttonDown = true) { }
+    public virtual void ItemActivate(bool used) { }
 
     /// <summary>The player's other item key (right: the reload key).</summary>
     public virtual void ItemInteractLeftRight(bool right) { }
@@ -45,7 +45,7 @@ public class Shovel : GrabbableObject
     public bool reelingUp;
     public int shovelHitForce = 1;
 
-    public override void ItemActivate(bool used, bool buttonDown = true)
+    public override void ItemActivate(bool used)
     {
         if (!reelingUp) StartCoroutine(reelUpShovel());
     }

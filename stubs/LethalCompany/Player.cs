@@ -43,16 +43,16 @@ namespace GameNetcodeStuff
         public void MakeCriticallyInjured(bool enable) => criticallyInjured = enable;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, bool fallDamage = false, Vector3 force = default)
+        public void DamagePlayer(int damageNumber, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, bool fallDamage = false)
         {
             if (isPlayerDead) return;
             health = Mathf.Max(0, health - damageNumber);
-            if (health == 0) KillPlayer(force, true, causeOfDeath, deathAnimation);
+            if (health == 0) KillPlayer(default, true, causeOfDeath);
             else if (health < 20) MakeCriticallyInjured(true);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, Vector3 positionOffset = default)
+        public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown)
         {
             if (isPlayerDead || !AllowPlayerDeath()) return;
             isPlayerDead = true;
@@ -110,4 +110,4 @@ namespace GameNetcodeStuff
     }
 }
 
-public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast, Strangulation, Suffocation, Mauling, Gunshots, Crushing, Drowning, Abandoned, Electrocution, Kicking }
+public enum CauseOfDeath { Unknown, Gravity, Blast, Mauling }

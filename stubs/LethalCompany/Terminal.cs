@@ -34,7 +34,6 @@ public class CompatibleNoun
     public TerminalKeyword noun;
     public TerminalNode result;
 
-    public CompatibleNoun() { }
     public CompatibleNoun(TerminalKeyword noun, TerminalNode result) { this.noun = noun; this.result = result; }
 }
 
@@ -74,10 +73,9 @@ public class Terminal : NetworkBehaviour
         else if (node == null && first != null && !first.isVerb)
             node = first.specialKeywordResult ?? first.defaultVerb?.compatibleNouns.FirstOrDefault(n => n.noun == first)?.result;
         currentNode = node;
-        if (node == null) return "[There was no action supplied with the word.]";
+        if (node == null) return "Nothing to do with that.\n\n";
         if (node.buyUnlockable)
         {
-            if (groupCredits < node.itemCost) return TextPostProcess("You could not afford these items!\nYour balance is [playerCredits].\n\n");
             groupCredits -= node.itemCost;
             StartOfRound.Instance.SpawnUnlockable(node.shipUnlockableID);
         }
@@ -88,7 +86,7 @@ public class Terminal : NetworkBehaviour
     {
         var buy = Keyword("buy");
         var upgrades = buy.compatibleNouns.Select(n => n.result).Distinct().Where(n => n.shipUnlockableID >= 0)
-            .Select(n => $"* {StartOfRound.Instance.unlockablesList.unlockables[n.shipUnlockableID].unlockableName}    //    Price: ${n.itemCost}");
+            .Select(n => $"* {StartOfRound.Instance.unlockablesList.unlockables[n.shipUnlockableID].unlockableName}: ${n.itemCost}");
         return text.Replace("[unlockablesSelectionList]", string.Join("\n", upgrades)).Replace("[playerCredits]", "$" + groupCredits);
     }
 }

@@ -1,5 +1,4 @@
 // Stand-in for the LethalLib library, itself a BepInEx plug-in: network prefab clones, ship upgrades sold in the terminal, and scrap.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
@@ -30,14 +29,14 @@ namespace LethalLib.Extras
 
 namespace LethalLib.Modules
 {
-    public enum StoreType { None, ShipUpgrade, Decor }
+    public enum StoreType { ShipUpgrade }
 
     public static class NetworkPrefabs
     {
         static GameObject holder;
 
         /// <summary>A copy of the prefab, kept outside the scene like the game's own, and added to the network prefab list.</summary>
-        public static GameObject CloneNetworkPrefab(GameObject prefabToClone, string newName = null)
+        public static GameObject CloneNetworkPrefab(GameObject prefabToClone, string newName)
         {
             if (holder == null)
             {
@@ -45,7 +44,7 @@ namespace LethalLib.Modules
                 holder.SetActive(false);
             }
             var clone = UnityEngine.Object.Instantiate(prefabToClone, holder.transform);
-            clone.name = newName ?? prefabToClone.name;
+            clone.name = newName;
             NetworkManager.Singleton.NetworkConfig.Prefabs.Prefabs.Add(new NetworkPrefab { Prefab = clone });
             return clone;
         }
@@ -56,15 +55,15 @@ namespace LethalLib.Modules
         class RegisteredUnlockable
         {
             public UnlockableItem unlockable;
-            public StoreType storeType;
-            public TerminalNode buyNode1, buyNode2, itemInfo;
+            public TerminalNode itemInfo;
             public int price;
         }
 
         static readonly List<RegisteredUnlockable> registered = new List<RegisteredUnlockable>();
 
-        public static void RegisterUnlockable(UnlockableItem unlockable, StoreType storeType, TerminalNode buyNode1 = null, TerminalNode buyNode2 = null, TerminalNode itemInfo = null, int price = -1) =>
-            registered.Add(new RegisteredUnlockable { unlockable = unlockable, storeType = storeType, buyNode1 = buyNode1, buyNode2 = buyNode2, itemInfo = itemInfo, price = price });
+        /// <summary>A ship upgrade with its info node and price; its buy nodes are made when a terminal wakes.</summary>
+        public static void RegisterUnlockable(UnlockableItem unlockable, StoreType storeType, TerminalNode buyNode1, TerminalNode buyNode2, TerminalNode itemInfo, int price) =>
+            registered.Add(new RegisteredUnlockable { unlockable = unlockable, itemInfo = itemInfo, price = price });
 
         /// <summary>Each ship upgrade becomes a noun, its name in lower case with hyphens, under buy (with its price) and under info.</summary>
         internal static void AddToTerminal(Terminal terminal)
@@ -74,7 +73,7 @@ namespace LethalLib.Modules
             var info = keywords.First(k => k.word == "info");
             var confirm = keywords.First(k => k.word == "confirm");
             var unlockables = StartOfRound.Instance.unlockablesList.unlockables;
-            foreach (var r in registered.Where(r => r.storeType == StoreType.ShipUpgrade))
+            foreach (var r in registered)
             {
                 if (!unlockables.Contains(r.unlockable)) unlockables.Add(r.unlockable);
                 int id = unlockables.IndexOf(r.unlockable);
@@ -82,14 +81,14 @@ namespace LethalLib.Modules
                 var noun = ScriptableObject.CreateInstance<TerminalKeyword>();
                 noun.name = noun.word = name.ToLowerInvariant().Replace(" ", "-");
                 noun.defaultVerb = buy;
-                var bought = r.buyNode2 ?? Node(name + "BuyNode2", $"Ordered the {name}! Your new balance is [playerCredits].\n\n");
+                var bought = Node(name + "BuyNode2", $"{name} bought. Credits left: [playerCredits]\n\n");
                 bought.buyUnlockable = true;
-                var order = r.buyNode1 ?? Node(name + "BuyNode1", $"You have requested to order the {name}.\nTotal cost of item: ${r.price}.\n\nPlease CONFIRM or DENY.\n\n");
+                var order = Node(name + "BuyNode1", $"Buy the {name} for ${r.price}? Type confirm.\n\n");
                 order.isConfirmationNode = true;
                 order.terminalOptions = new[] { new CompatibleNoun(confirm, bought) };
                 foreach (var node in new[] { order, bought }) { node.itemCost = r.price; node.shipUnlockableID = id; }
                 buy.compatibleNouns = buy.compatibleNouns.Append(new CompatibleNoun(noun, order)).ToArray();
-                if (r.itemInfo != null) info.compatibleNouns = info.compatibleNouns.Append(new CompatibleNoun(noun, r.itemInfo)).ToArray();
+                info.compatibleNouns = info.compatibleNouns.Append(new CompatibleNoun(noun, r.itemInfo)).ToArray();
                 keywords.Add(noun);
             }
             terminal.terminalNodes.allKeywords = keywords.ToArray();
@@ -100,7 +99,6 @@ namespace LethalLib.Modules
             var node = ScriptableObject.CreateInstance<TerminalNode>();
             node.name = name;
             node.displayText = text;
-            node.clearPreviousText = true;
             return node;
         }
     }
@@ -122,7 +120,6 @@ namespace LethalLib.Modules
 
     public static class Levels
     {
-        [Flags]
-        public enum LevelTypes { None = 1, All = ~0 }
+        public enum LevelTypes { All }
     }
 }
