@@ -5,8 +5,8 @@ using NVorbis;
 
 namespace UnityEngine
 {
-    public enum AudioType { UNKNOWN = 0, OGGVORBIS = 14, WAV = 20 }
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioType { OGGVORBIS }
+    public enum AudioRolloffMode { Linear }
 
     public sealed class AudioClip : Object
     {
@@ -79,7 +79,7 @@ namespace UnityEngine.Networking
         internal readonly string uri;
         internal AudioClip clip;
 
-        public DownloadHandlerAudioClip(string uri, AudioType audioType) { this.uri = uri; }
+        public DownloadHandlerAudioClip(string uri) { this.uri = uri; }
 
         public bool streamAudio { get; set; }
 
@@ -88,7 +88,7 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { Success, ConnectionError, DataProcessingError }
 
         public DownloadHandler downloadHandler { get; set; }
         public Result result { get; private set; }
@@ -116,6 +116,6 @@ namespace UnityEngine.Networking
     public static class UnityWebRequestMultimedia
     {
         public static UnityWebRequest GetAudioClip(string uri, AudioType audioType) =>
-            new UnityWebRequest { downloadHandler = new DownloadHandlerAudioClip(uri, audioType) };
+            new UnityWebRequest { downloadHandler = new DownloadHandlerAudioClip(uri) };
     }
 }

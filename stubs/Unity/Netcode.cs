@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { Temp }
 }
 
 namespace Unity.Netcode.Components
@@ -20,7 +20,7 @@ namespace Unity.Netcode.Components
 
 namespace Unity.Netcode
 {
-    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+    public enum NetworkDelivery { Reliable, ReliableSequenced, ReliableFragmentedSequenced }
 
     public class NetworkManager : MonoBehaviour
     {
@@ -96,7 +96,6 @@ namespace Unity.Netcode
 
         public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
         public bool IsOwner => NetworkObject != null && NetworkObject.OwnerClientId == NetworkManager.LocalClientId;
-        public bool IsServer => NetworkManager.IsServer;
     }
 
     public class CustomMessagingManager

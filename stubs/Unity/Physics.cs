@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Ignore }
 
     public class Collider : Component
     {
@@ -37,15 +37,10 @@ namespace UnityEngine
 
         static LayerMask()
         {
-            names[0] = "Default"; names[3] = "Player"; names[5] = "UI"; names[6] = "Props"; names[8] = "Room";
-            names[9] = "InteractableObject"; names[11] = "Colliders"; names[19] = "Enemies"; names[22] = "ScanNode";
+            names[3] = "Player"; names[6] = "Props"; names[8] = "Room";
+            names[9] = "InteractableObject"; names[11] = "Colliders"; names[22] = "ScanNode";
             names[26] = "PlaceableShipObjects";
         }
-
-        public int value;
-
-        public static implicit operator int(LayerMask mask) => mask.value;
-        public static implicit operator LayerMask(int value) => new LayerMask { value = value };
 
         public static int NameToLayer(string name) => Array.IndexOf(names, name);
         public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? "" : "";

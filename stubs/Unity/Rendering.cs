@@ -101,9 +101,9 @@ namespace UnityEngine
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
     }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureFormat { RGBA32 }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum FilterMode { Bilinear, Trilinear }
 
     public class Texture : Object
     {
@@ -143,10 +143,8 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, name = texture != null ? texture.name : "" };
+            new Sprite { name = texture != null ? texture.name : "" };
     }
 
     public class Camera : Behaviour { }
@@ -156,29 +154,26 @@ namespace UnityEngine
         public float speed = 1f;
     }
 
-    public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightShadows { None, Soft }
 
     public class Light : Behaviour
     {
-        public LightType type = LightType.Point;
         public Color color = Color.white;
         public float intensity = 1f;
         public float range = 10f;
-        public float spotAngle = 30f;
         public LightShadows shadows = LightShadows.None;
     }
 }
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum IndexFormat { UInt16, UInt32 }
+    public enum ShadowCastingMode { Off, On }
+    public enum IndexFormat { UInt32 }
 }
 
 namespace UnityEngine.Rendering.HighDefinition
 {
-    public enum HDLightTypeAndShape { Point, BoxSpot, PyramidSpot, ConeSpot, Directional, RectangleArea, TubeArea, DiscArea }
+    public enum HDLightTypeAndShape { Point, ConeSpot }
 
     public class HDAdditionalLightData : MonoBehaviour
     {
@@ -187,7 +182,7 @@ namespace UnityEngine.Rendering.HighDefinition
         public void SetColor(Color color) => Light.color = color;
         public void SetIntensity(float value) => Light.intensity = value;
         public void SetRange(float value) => Light.range = value;
-        public void SetSpotAngle(float angle) => Light.spotAngle = angle;
+        public void SetSpotAngle(float angle) { }
         public void EnableShadows(bool enabled) => Light.shadows = enabled ? LightShadows.Soft : LightShadows.None;
     }
 
@@ -195,8 +190,7 @@ namespace UnityEngine.Rendering.HighDefinition
     {
         public static HDAdditionalLightData AddHDLight(this GameObject go, HDLightTypeAndShape type)
         {
-            var light = go.AddComponent<Light>();
-            light.type = type == HDLightTypeAndShape.Point ? LightType.Point : type == HDLightTypeAndShape.Directional ? LightType.Directional : LightType.Spot;
+            go.AddComponent<Light>();
             return go.AddComponent<HDAdditionalLightData>();
         }
     }
