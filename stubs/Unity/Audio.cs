@@ -26,14 +26,14 @@ namespace UnityEngine
     {
         public AudioClip clip;
         public Audio.AudioMixerGroup outputAudioMixerGroup;
-        public bool playOnAwake = true;
+        public bool playOnAwake;
         public bool loop;
-        public float volume = 1f;
+        public float volume;
         public float spatialBlend;
         public AudioRolloffMode rolloffMode;
-        public float minDistance = 1f;
-        public float maxDistance = 500f;
-        public float dopplerLevel = 1f;
+        public float minDistance;
+        public float maxDistance;
+        public float dopplerLevel;
 
         float playingUntil = -1f;
 
@@ -44,11 +44,10 @@ namespace UnityEngine
 
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
         {
-            var go = new GameObject("One shot audio");
+            var go = new GameObject("Sound played at a point");
             go.transform.position = position;
             var source = go.AddComponent<AudioSource>();
             source.clip = clip;
-            source.volume = volume;
             source.Play();
             Object.Destroy(go, clip.length);
         }
@@ -88,7 +87,7 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { Success, ConnectionError, DataProcessingError }
+        public enum Result { Success, DataProcessingError }
 
         public DownloadHandler downloadHandler { get; set; }
         public Result result { get; private set; }
@@ -105,7 +104,6 @@ namespace UnityEngine.Networking
                 handler.clip = AudioClip.Read(path);
                 result = Result.Success;
             }
-            catch (FileNotFoundException) { result = Result.ConnectionError; error = "Cannot connect to destination host"; }
             catch (Exception e) { result = Result.DataProcessingError; error = e.Message; }
             return new UnityWebRequestAsyncOperation { isDone = true };
         }

@@ -139,9 +139,6 @@ namespace UnityEngine
                     go.destroyed = true;
                     gameObjects.Remove(go);
                     break;
-                case Transform _:
-                    Debug.LogError("Destroying the transform component is not allowed.");
-                    break;
                 case Component c:
                     DestroyComponent(c, c.gameObject.activeInHierarchy);
                     break;
@@ -166,7 +163,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
         public static void LogException(Exception e) => Console.Error.WriteLine("Exception: " + e);
     }
 }

@@ -11,7 +11,7 @@ namespace UnityEngine
 
         public Transform transform { get; }
         public int layer;
-        public string tag = "Untagged";
+        public string tag;
 
         public GameObject(string name, params Type[] components) : this(name, components, true) { }
 

@@ -22,7 +22,7 @@ namespace UnityEngine.UI
     public class Graphic : MonoBehaviour
     {
         public Color color = Color.white;
-        public bool raycastTarget = true;
+        public bool raycastTarget;
 
         public RectTransform rectTransform => transform as RectTransform;
     }

@@ -130,7 +130,7 @@ namespace Unity.Netcode
         public void WriteValueSafe<T>(in T value) where T : unmanaged
         {
             var bytes = new byte[Unsafe.SizeOf<T>()];
-            if (stream.Length + bytes.Length > capacity) throw new OverflowException("Writing past the end of the buffer");
+            if (stream.Length + bytes.Length > capacity) throw new OverflowException("The value does not fit in what is left of the writer's size");
             MemoryMarshal.Write(bytes, in value);
             stream.Write(bytes, 0, bytes.Length);
         }
@@ -154,7 +154,7 @@ namespace Unity.Netcode
         public void ReadValueSafe<T>(out T value) where T : unmanaged
         {
             int size = Unsafe.SizeOf<T>();
-            if (position[0] + size > data.Length) throw new OverflowException("Reading past the end of the buffer");
+            if (position[0] + size > data.Length) throw new OverflowException("The message has fewer bytes left than the value needs");
             value = MemoryMarshal.Read<T>(data.AsSpan(position[0], size));
             position[0] += size;
         }

@@ -59,7 +59,6 @@ namespace UnityEngine
             {
                 var copy = (Object)New(original.GetType());
                 CopyFields(original, copy, null);
-                copy.name = original.name + "(Clone)";
                 return copy;
             }
             var src = original as GameObject ?? ((Component)original).gameObject;
@@ -67,7 +66,6 @@ namespace UnityEngine
             var root = CopyTree(src, map);
             foreach (var kv in map)
                 if (kv.Key is Component c && !(c is Transform)) CopyFields(c, kv.Value, map);
-            root.name = src.name + "(Clone)";
             root.transform.SetParent(parent, false);
             if (at != null) { root.transform.position = at.Value.pos; root.transform.rotation = at.Value.rot; }
             // The copy was built inactive, so no message ran before its references were in place.
@@ -79,7 +77,6 @@ namespace UnityEngine
         {
             var go = new GameObject(src.name, src.transform is RectTransform ? new[] { typeof(RectTransform) } : Type.EmptyTypes, false);
             go.layer = src.layer;
-            go.tag = src.tag;
             map[src] = go;
             map[src.transform] = go.transform;
             CopyFields(src.transform, go.transform, null);

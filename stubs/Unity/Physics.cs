@@ -49,16 +49,16 @@ namespace UnityEngine
 
     public static class Physics
     {
-        static IEnumerable<BoxCollider> Boxes(int layerMask, QueryTriggerInteraction triggers) =>
-            Engine.AllGameObjects().Where(go => go.activeInHierarchy).SelectMany(go => go.components.OfType<BoxCollider>()).Where(c => c.enabled && (layerMask & 1 << c.gameObject.layer) != 0 && !(c.isTrigger && triggers == QueryTriggerInteraction.Ignore));
+        static IEnumerable<BoxCollider> Boxes(int layerMask) =>
+            Engine.AllGameObjects().Where(go => go.activeInHierarchy).SelectMany(go => go.components.OfType<BoxCollider>()).Where(c => c.enabled && (layerMask & 1 << c.gameObject.layer) != 0 && !c.isTrigger);
 
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
-            Boxes(layerMask, queryTriggerInteraction).Any(c => SegmentHits(c.bounds, start, end));
+            Boxes(layerMask).Any(c => SegmentHits(c.bounds, start, end));
 
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             var box = BoxCollider.WorldBox(Matrix4x4.TRS(center, orientation, Vector3.one), Vector3.zero, halfExtents);
-            return Boxes(layerMask, queryTriggerInteraction).Where(c => c.bounds.Intersects(box)).ToArray<Collider>();
+            return Boxes(layerMask).Where(c => c.bounds.Intersects(box)).ToArray<Collider>();
         }
 
         static bool SegmentHits(Bounds b, Vector3 a, Vector3 z)

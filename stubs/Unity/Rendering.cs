@@ -48,9 +48,9 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        public bool enabled = true;
+        public bool enabled;
         public Material[] sharedMaterials = new Material[0];
-        public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
+        public ShadowCastingMode shadowCastingMode;
 
         public Material sharedMaterial
         {
@@ -103,15 +103,15 @@ namespace UnityEngine
 
     public enum TextureFormat { RGBA32 }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum FilterMode { Bilinear, Trilinear }
+    public enum FilterMode { Trilinear }
 
     public class Texture : Object
     {
         public int width { get; internal set; }
         public int height { get; internal set; }
         public TextureWrapMode wrapMode;
-        public FilterMode filterMode = FilterMode.Bilinear;
-        public int anisoLevel = 1;
+        public FilterMode filterMode;
+        public int anisoLevel;
     }
 
     public class Texture2D : Texture
@@ -154,14 +154,14 @@ namespace UnityEngine
         public float speed = 1f;
     }
 
-    public enum LightShadows { None, Soft }
+    public enum LightShadows { None }
 
     public class Light : Behaviour
     {
         public Color color = Color.white;
         public float intensity = 1f;
         public float range = 10f;
-        public LightShadows shadows = LightShadows.None;
+        public LightShadows shadows;
     }
 }
 
@@ -183,7 +183,7 @@ namespace UnityEngine.Rendering.HighDefinition
         public void SetIntensity(float value) => Light.intensity = value;
         public void SetRange(float value) => Light.range = value;
         public void SetSpotAngle(float angle) { }
-        public void EnableShadows(bool enabled) => Light.shadows = enabled ? LightShadows.Soft : LightShadows.None;
+        public void EnableShadows(bool enabled) { }
     }
 
     public static class GameObjectExtensions
