@@ -161,7 +161,6 @@ public static class GameWorld
         pso.mainMesh = mesh;
         pso.placeObjectCollider = placeCollider;
         var trigger = Child(root.transform, "Trigger");
-        trigger.tag = "InteractTrigger";
         trigger.layer = LayerMask.NameToLayer("InteractableObject");
         trigger.AddComponent<BoxCollider>().isTrigger = true;
         var it = trigger.AddComponent<InteractTrigger>();
