@@ -59,16 +59,22 @@ namespace CyleTia.Tests
             Assert.Equal(new[] { -90f, -30f, 30f, 90f }, Hud.itemSlotIconFrames.Select(f => f.rectTransform.anchoredPosition3D.x));
         }
 
+        /// <summary>Another mod's reserved slot frame, a copy of the fourth slot's with its icon, added at the end of the HUD.</summary>
+        static void AddReservedFrame(string name)
+        {
+            var last = Hud.itemSlotIconFrames[3];
+            var reserved = UnityEngine.Object.Instantiate(last.gameObject, last.transform.parent).GetComponent<Image>();
+            reserved.name = name;
+            Hud.itemSlotIconFrames = Hud.itemSlotIconFrames.Append(reserved).ToArray();
+            Hud.itemSlotIcons = Hud.itemSlotIcons.Append(reserved.transform.GetChild(0).GetComponent<Image>()).ToArray();
+        }
+
         [Fact]
         public void MuleKickInsertsItsSlotBeforeAReservedOneAndGivesItBackOnlyOnceEmpty()
         {
             var me = game.Local;
             // Another mod's reserved slot: a fifth slot with its frame at the end, with a flashlight in hand.
-            var last = Hud.itemSlotIconFrames[3];
-            var reserved = UnityEngine.Object.Instantiate(last.gameObject, last.transform.parent).GetComponent<Image>();
-            reserved.name = "ReservedItemSlot";
-            Hud.itemSlotIconFrames = Hud.itemSlotIconFrames.Append(reserved).ToArray();
-            Hud.itemSlotIcons = Hud.itemSlotIcons.Append(reserved.transform.GetChild(0).GetComponent<Image>()).ToArray();
+            AddReservedFrame("ReservedItemSlot");
             me.ItemSlots = new GrabbableObject[5];
             var flashlight = SpawnItem("Flashlight");
             me.SwitchToItemSlot(4, flashlight);
@@ -100,14 +106,8 @@ namespace CyleTia.Tests
             var me = game.Local;
             var other = game.Player(2);
             // Two reserved slots of another mod for every player, with their frames at the end.
-            var last = Hud.itemSlotIconFrames[3];
-            foreach (var name in new[] { "ReservedItemSlot_A", "ReservedItemSlot_B" })
-            {
-                var reserved = UnityEngine.Object.Instantiate(last.gameObject, last.transform.parent).GetComponent<Image>();
-                reserved.name = name;
-                Hud.itemSlotIconFrames = Hud.itemSlotIconFrames.Append(reserved).ToArray();
-                Hud.itemSlotIcons = Hud.itemSlotIcons.Append(reserved.transform.GetChild(0).GetComponent<Image>()).ToArray();
-            }
+            AddReservedFrame("ReservedItemSlot_A");
+            AddReservedFrame("ReservedItemSlot_B");
             me.ItemSlots = new GrabbableObject[6];
             var items = new[] { "Pill bottle", "Flashlight", "Shovel" }.Select(SpawnItem).ToArray();
             other.ItemSlots = new GrabbableObject[] { null, null, null, items[0], items[1], items[2] };
