@@ -231,12 +231,15 @@ namespace CyleTia
 		static IEnumerator SyncAmmoLater(ShotgunItem gun, int shells)
 		{
 			// After half a second the local count is raised back to the restored value, never
-			// lowered, and then sent to the host for everyone.
+			// lowered, unless a shot was fired since; the gun's count is then sent to the host for
+			// everyone.
+			int shot = shots;
 			yield return new WaitForSeconds(0.5f);
 			if (gun == null)
 				yield break;
-			gun.shellsLoaded = Mathf.Max(gun.shellsLoaded, shells);
-			SendToHost(MsgAmmo, (long)gun.NetworkObjectId, shells, 0);
+			if (shots == shot)
+				gun.shellsLoaded = Mathf.Max(gun.shellsLoaded, shells);
+			SendToHost(MsgAmmo, (long)gun.NetworkObjectId, gun.shellsLoaded, 0);
 		}
 
 		static void OnAmmoMsg(ulong sender, FastBufferReader r)
@@ -306,6 +309,8 @@ namespace CyleTia
 
 		static readonly string[] GunWords = { "gun", "rifle", "pistol", "revolver", "shotgun", "launcher", "blaster", "zap", "patcher", "knife" };
 		static readonly HashSet<string> loggedTypes = new HashSet<string>();
+		// Shots through ShootGunAndSync, so a pending shell sync can tell a later shot.
+		static int shots;
 
 		// ---------------- parches: golpe melee y escopeta sin gastar ----------------
 
@@ -352,6 +357,7 @@ namespace CyleTia
 				// -1 marks shots not fired by the local player with the perk, so the postfix skips
 				// them.
 				__state = -1;
+				shots++;
 				if (__instance.playerHeldBy == Local && Active)
 					__state = __instance.shellsLoaded;
 			}

@@ -163,9 +163,22 @@ namespace CyleTia.Tests
             sent = Messages.Outbox.Count;
             gun.ShootGunAndSync(true);
             Assert.Equal(1, gun.shellsLoaded);
+            gun.ShootGunAndSync(true);
             GameWorld.Run(0.52f);
+            Assert.Equal(0, gun.shellsLoaded);
             var synced = Messages.Outbox.Skip(sent).Where(m => m.name == "CyleTia.EPopAmmo").ToList();
             Assert.Equal(new ulong[] { 1, 2, 3 }, synced.Select(m => m.target));
+
+            // A reload that ends within the sync's delay keeps its shell.
+            game.Drink(Perks.Speed);
+            Perks.SpeedReloadPercent.Value = 200f;
+            gun.ItemInteractLeftRight(true);
+            GameWorld.Run(Perks.EPopCooldown.Value);
+            gun.ShootGunAndSync(true);
+            gun.ItemInteractLeftRight(true);
+            GameWorld.Run(0.52f);
+            Assert.Equal(2, gun.shellsLoaded);
+            Perks.SpeedReloadPercent.Value = 50f;
             Perks.EPopHitChance.Value = 25f;
             Perks.EPopZapChance.Value = 75f;
             Perks.EPopAmmoChance.Value = 15f;
