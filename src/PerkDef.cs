@@ -38,10 +38,10 @@ namespace CyleTia
         public int ScreenCols = 4, ScreenRows = 4, ScreenFrames = 16;
         public float ScreenFps = 10f;
         /// <summary>
-        /// Soda height is in metres. Other kinds are a ratio of the Jug machine's height, e.g. 0.9
+        /// Juggernog's height is in metres. Other kinds are a ratio of the Jug machine's height, e.g. 0.9
         /// × 2.0 m = 1.8 m.
         /// </summary>
-        public float Height => Kind == PerkKind.Soda ? RelativeHeight.Value : RelativeHeight.Value * Perks.Jug.Height;  // las demas son relativas a la altura de la Jug
+        public float Height => Kind == PerkKind.Juggernog ? RelativeHeight.Value : RelativeHeight.Value * Perks.Jug.Height;  // las demas son relativas a la altura de la Jug
         public GameObject Prefab;                  // plantilla de red (vive mientras viva la aplicacion)
         public MachineGeometry Geo;                // geometria de la maquina construida
         public Mesh BottleMesh;

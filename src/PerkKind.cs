@@ -13,8 +13,5 @@ namespace CyleTia
         MuleKick,
         PhDFlopper,
         WispTea,
-        // The soda machine whose height is set in metres, the one the others are measured against:
-        // Juggernog's.
-        Soda = Juggernog,
     }
 }
