@@ -127,7 +127,7 @@ namespace CyleTia
                     if (NM.IsServer)
                         HandleHello(NM.LocalClientId, key);
                     else
-                        Send(MsgHello, 0, key, 0);
+                        Send(MsgHello, NetworkManager.ServerClientId, key, 0);
                 }
                 // Nothing is sent before the restore.
                 return;
@@ -141,7 +141,7 @@ namespace CyleTia
             if (NM.IsServer)
                 HandleState(id, mask);
             else
-                Send(MsgState, 0, id, mask);
+                Send(MsgState, NetworkManager.ServerClientId, id, mask);
         }
 
         // ---------- mensajes ----------
@@ -277,7 +277,6 @@ namespace CyleTia
             {
                 w.WriteValueSafe(in key);
                 w.WriteValueSafe(in mask);
-                // Target 0 is the server's client id, which is how clients reach the host.
                 NM.CustomMessagingManager.SendNamedMessage(msg, target, w);
             }
         }

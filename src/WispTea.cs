@@ -180,10 +180,10 @@ internal static class WispTea
     {
         if (NM == null || NM.CustomMessagingManager == null) return;
         // The host handles the message and fans it out itself. A client handles it first and then
-        // sends it to the server, client id 0.
+        // sends it to the server.
         if (NM.IsServer) { Relay(msg, idx, a, f, id, NM.LocalClientId); return; }
         Handle(msg, idx, a, f, id); // el viaje por la red no trae de vuelta al emisor
-        Write(msg, 0UL, idx, a, f, id);
+        Write(msg, NetworkManager.ServerClientId, idx, a, f, id);
     }
 
     private static void Write(string msg, ulong target, int idx, int a, float f, ulong id)
