@@ -170,24 +170,24 @@ namespace CyleTia
         // registramos: nombre del objeto + capa con la que choca el fantasma.
         void BuildDiagnostics()
         {
-            var sob = ShipBuildModeManager.Instance;
-            if (sob == null || !sob.InBuildMode || sob.placingObject == null) return;
-            if (!sob.placingObject.transform.IsChildOf(transform)) return;
+            var buildMode = ShipBuildModeManager.Instance;
+            if (buildMode == null || !buildMode.InBuildMode || buildMode.placingObject == null) return;
+            if (!buildMode.placingObject.transform.IsChildOf(transform)) return;
             // This logs once per change to a blocked placement, not every frame.
-            if (sob.CanConfirmPosition == lastCanConfirm) return;
-            lastCanConfirm = sob.CanConfirmPosition;
-            if (sob.CanConfirmPosition) return;
+            if (buildMode.CanConfirmPosition == lastCanConfirm) return;
+            lastCanConfirm = buildMode.CanConfirmPosition;
+            if (buildMode.CanConfirmPosition) return;
 
             var clashes = new List<string>();
-            if (sob.ghostObject != null && sob.currentCollider != null)
+            if (buildMode.ghostObject != null && buildMode.currentCollider != null)
             {
-                var half = sob.currentCollider.size * 0.5f * 0.57f;
-                foreach (var col in Physics.OverlapBox(sob.ghostObject.position, half,
-                             Quaternion.Euler(sob.ghostObject.eulerAngles), sob.placementMaskAndBlockers,
+                var half = buildMode.currentCollider.size * 0.5f * 0.57f;
+                foreach (var col in Physics.OverlapBox(buildMode.ghostObject.position, half,
+                             Quaternion.Euler(buildMode.ghostObject.eulerAngles), buildMode.placementMaskAndBlockers,
                              QueryTriggerInteraction.Ignore))
                     clashes.Add(col.name + "(" + LayerMask.LayerToName(col.gameObject.layer) + ")");
             }
-            Plugin.Log.LogInfo($"[{perk.Name}] Construccion bloqueada: fantasma={sob.ghostObject?.position} choca con: {string.Join(", ", clashes)}");
+            Plugin.Log.LogInfo($"[{perk.Name}] Construccion bloqueada: fantasma={buildMode.ghostObject?.position} choca con: {string.Join(", ", clashes)}");
         }
 
         void OnInteract(PlayerControllerB player)

@@ -27,8 +27,8 @@ namespace CyleTia
                     return null;
                 }
                 int verts = r.ReadInt32();
-                // This counts indices, not triangles, and Unity requires it to be a multiple of 3.
-                int tris = r.ReadInt32();
+                // Unity requires the index count to be a multiple of 3.
+                int indexCount = r.ReadInt32();
                 Vector3[] v = new Vector3[verts];
                 Vector3[] n = new Vector3[verts];
                 Vector2[] uv = new Vector2[verts];
@@ -38,8 +38,8 @@ namespace CyleTia
                     n[i] = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
                     uv[i] = new Vector2(r.ReadSingle(), r.ReadSingle());
                 }
-                int[] idx = new int[tris];
-                for (int i = 0; i < tris; i++) { idx[i] = r.ReadInt32(); }
+                int[] idx = new int[indexCount];
+                for (int i = 0; i < indexCount; i++) { idx[i] = r.ReadInt32(); }
                 Mesh m = new Mesh { name = Path.GetFileNameWithoutExtension(file) };
                 // The index format has to be set before triangles are assigned.
                 if (verts > 65000)

@@ -135,8 +135,8 @@ namespace CyleTia
             }
             else
             {
-                int fold = -delta;
-                int start = normalEnd - fold;
+                int removed = -delta;
+                int start = normalEnd - removed;
                 if (start < 1) return false;
                 for (int i = start; i < normalEnd; i++)
                     if (p.ItemSlots[i] != null) return false; // occupied: retry later
@@ -145,13 +145,13 @@ namespace CyleTia
                     if (p == Local) p.SwitchToItemSlot(0);
                     else p.currentItemSlot = 0;
                 }
-                slots = new GrabbableObject[oldLen - fold];
+                slots = new GrabbableObject[oldLen - removed];
                 for (int i = 0; i < oldLen; i++)
                 {
                     if (i < start) slots[i] = p.ItemSlots[i];
-                    else if (i >= normalEnd) slots[i - fold] = p.ItemSlots[i];
+                    else if (i >= normalEnd) slots[i - removed] = p.ItemSlots[i];
                 }
-                if (p.currentItemSlot >= normalEnd) p.currentItemSlot -= fold;
+                if (p.currentItemSlot >= normalEnd) p.currentItemSlot -= removed;
             }
 
             p.ItemSlots = slots;

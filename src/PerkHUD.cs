@@ -23,7 +23,7 @@ namespace CyleTia
             if (container == null && !Create()) return;
             container.gameObject.SetActive(true);
 
-            bool dead = me != null && !me.isPlayerDead;
+            bool alive = me != null && !me.isPlayerDead;
             float size = Perks.HudIconSize.Value;
             float step = size * 0.15f;
             int shown = 0;
@@ -32,7 +32,7 @@ namespace CyleTia
                 PerkDef perk = Perks.All[i];
                 if (!icons.TryGetValue(i, out Image img) || img == null) continue;
 
-                bool show = dead && perk.LocalHasPerk;
+                bool show = alive && perk.LocalHasPerk;
                 if (img.gameObject.activeSelf != show) img.gameObject.SetActive(show);
                 if (!show) continue;
 

@@ -56,12 +56,12 @@ namespace CyleTia
         /// Key 0 means no player. OR-ing the name hash with 1 keeps 0 reserved for that, so a
         /// hashed key is never 0.
         /// </summary>
-        static ulong KeyOf(PlayerControllerB me)
+        static ulong KeyOf(PlayerControllerB player)
         {
-            if (me == null) return 0;
-            if (me.playerSteamId != 0) return me.playerSteamId;
+            if (player == null) return 0;
+            if (player.playerSteamId != 0) return player.playerSteamId;
             ulong h = 1469598103934665603UL;
-            string n = me.playerUsername ?? "";
+            string n = player.playerUsername ?? "";
             for (int i = 0; i < n.Length; i++) { h ^= n[i]; h *= 1099511628211UL; }
             return h | 1; // siempre distinto de 0
         }

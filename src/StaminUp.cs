@@ -23,8 +23,8 @@ internal static class StaminUp
         // the bar is rising and not full. Example: 0.50 to 0.52 at 50% adds 0.01, giving 0.53.
         if (active && lastSprint >= 0f && sprint > lastSprint && sprint < 1f)
         {
-            float cost = (sprint - lastSprint) * (Perks.StaminRegenPercent.Value / 100f);
-            me.sprintMeter = Mathf.Min(1f, sprint + cost);
+            float bonus = (sprint - lastSprint) * (Perks.StaminRegenPercent.Value / 100f);
+            me.sprintMeter = Mathf.Min(1f, sprint + bonus);
         }
         // Stored after the bonus, so next frame's rise doesn't count the bonus again.
         lastSprint = me.sprintMeter;
