@@ -175,10 +175,7 @@ namespace CyleTia
                 {
                     var wait = currentField?.GetValue(__instance) as WaitForSeconds;
                     if (wait != null && secondsField != null)
-                    {
-                        float seconds = (float)secondsField.GetValue(wait);
-                        secondsField.SetValue(wait, seconds / Mult);
-                    }
+                        secondsField.SetValue(wait, (float)secondsField.GetValue(wait) / Mult);
                 }
                 else
                     SpeedColaRunner.RestoreAnimator();

@@ -240,9 +240,8 @@ internal static class WispTea
             if (Local == null || idx != (int)Local.playerClientId) SetFlame(idx, a, f);
             return;
         }
-        float cd = Perks.WispCooldown.Value;
         // The flame's cooldown is reset even if the enemy can no longer be found.
-        if (flames.TryGetValue(idx, out WispFlame fl) && fl != null) fl.cooldownUntil = Time.time + cd;
+        if (flames.TryGetValue(idx, out WispFlame fl) && fl != null) fl.cooldownUntil = Time.time + Perks.WispCooldown.Value;
         if (NM.SpawnManager == null || !NM.SpawnManager.SpawnedObjects.TryGetValue(id, out NetworkObject no) || no == null) return;
         EnemyAI enemy = no.GetComponent<EnemyAI>();
         if (enemy == null || enemy.isEnemyDead) return;
