@@ -60,7 +60,7 @@ namespace CyleTia
 
         private static void BuildOne(PerkDef perk, GameObject template, Mesh capMesh)
         {
-            string baseName = perk.ModelBase.Replace("Machine", "");
+            string baseName = perk.Id;
 
             GameObject net = LethalLib.Modules.NetworkPrefabs.CloneNetworkPrefab(template, "LorvavioPerkCap" + baseName);
 
@@ -114,8 +114,7 @@ namespace CyleTia
                 bc.size = Vector3.Max(b.size, Vector3.one * (0.08f / Mathf.Max(parentScale.x, 0.0001f)));
             }
 
-            float offsetHalf = Mathf.Max(0.02f, size * 0.15f);
-            item.verticalOffset = offsetHalf;
+            item.verticalOffset = Mathf.Max(0.02f, size * 0.15f);
 
             // Scan node: what the player sees in the scanner
             ScanNodeProperties scan = net.GetComponentInChildren<ScanNodeProperties>(true);
